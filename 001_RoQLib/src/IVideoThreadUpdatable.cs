@@ -1,0 +1,7 @@
+namespace RoQLib
+{
+    internal interface IVideoThreadUpdatable
+    {
+        void OnUpdateEvent();
+    }
+}

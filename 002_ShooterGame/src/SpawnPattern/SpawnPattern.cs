@@ -1,0 +1,20 @@
+/*
+ * Names the layouts a spawn group can follow.
+ */
+using System;
+
+using Microsoft.Xna.Framework;
+
+namespace SpawnPattern
+{
+    public enum SpawnPattern
+    {
+        Random,
+        Spiral,
+        Circle,
+        AxisX,
+        AxisY,
+        AxisZ,
+        Cross
+    }
+}
