@@ -149,18 +149,21 @@ namespace RoQLib
 
         void IVideoThreadUpdatable.OnUpdateEvent()
         {
-            if (video == null
-                || State != MediaState.Playing
-                || IsDisposed)
-                return;
-
-            _internal_update_buffer();
-
-            if (audioInstance != null)
+            lock (loadLock)
             {
-                var muteChk = IsMuted || MediaPlayer.State == MediaState.Playing;
+                if (video == null
+                    || State != MediaState.Playing
+                    || IsDisposed)
+                    return;
 
-                audioInstance.Volume = (muteChk) ? 0.0f : Volume;
+                _internal_update_buffer();
+
+                if (audioInstance != null)
+                {
+                    var muteChk = IsMuted || MediaPlayer.State == MediaState.Playing;
+
+                    audioInstance.Volume = (muteChk) ? 0.0f : Volume;
+                }
             }
         }
 
@@ -314,13 +317,10 @@ namespace RoQLib
         /// </summary>
         private void ApplyVector4x4(int x, int y, roq_cell cell)
         {
-            var yw = y*video.Width;
-
-            ApplyVector2x2AtRow(x, yw, cell);
-            ApplyVector2x2AtRow(x + 2, yw, cell);
-            yw += video.Width + video.Width;
-            ApplyVector2x2AtRow(x, yw, cell);
-            ApplyVector2x2AtRow(x + 2, yw, cell);
+            // Each pixel of the cell covers 2x2 pixels
+            for (var j = 0; j < 4; j++)
+                for (var i = 0; i < 4; i++)
+                    current_frame.data[(y + j)*video.Width + x + i] = j < 2 ? (i < 2 ? cell.c11 : cell.c21) : (i < 2 ? cell.c12 : cell.c22);
         }
 
         private void ApplyMotionGeneric(int x, int y, int deltax, int deltay, int sz)
@@ -381,12 +381,15 @@ namespace RoQLib
                 return;
             }
 
-            _internal_read_next_frame();
+            if (!_internal_read_next_frame())
+                return;
 
             // Blit frame
             lock (loadLock)
             {
                 Array.Copy(current_frame.data, frame_copy.data, frame_copy.data.Length);
+                // The second frame starts from the first one, the later ones from the frame before last
+                if (framenum == 0) Array.Copy(current_frame.data, last_frame.data, last_frame.data.Length);
                 framenum++;
             }
         }
@@ -394,7 +397,7 @@ namespace RoQLib
         /// <summary>
         /// Lee cuadro.
         /// </summary>
-        private void _internal_read_next_frame()
+        private bool _internal_read_next_frame()
         {
             // The following variables are grouped for video frame
             var chunkType = RoQTag.RoQ_INFO;
@@ -418,11 +421,6 @@ namespace RoQLib
 
             // Video codebook
             byte yuv_y0, yuv_y1, yuv_y2, yuv_y3, yuv_cru, yuv_crv;
-
-            // Swap frame buffers
-            var tmp = current_frame;
-            current_frame = last_frame;
-            last_frame = tmp;
 
             while (stream.Position < stream.Length)
             {
@@ -475,7 +473,7 @@ namespace RoQLib
                     audioInstance.SubmitBuffer(sndbuffer.ToArray());
 
                     if (!video.HasVideoContent)
-                        return;
+                        return true;
                 }
                 else if (chunkType == RoQTag.RoQ_SOUND_STEREO)
                 {
@@ -485,7 +483,7 @@ namespace RoQLib
                     audioInstance.SubmitBuffer(sndbuffer.ToArray());
 
                     if (!video.HasVideoContent)
-                        return;
+                        return true;
                 }
                 else
                 {
@@ -493,6 +491,14 @@ namespace RoQLib
                     stream.Seek(chunkSize, SeekOrigin.Current);
                 }
             }
+
+            if (chunkType != RoQTag.RoQ_QUAD_VQ)
+                return false;
+
+            // Swap frame buffers
+            var tmp = current_frame;
+            current_frame = last_frame;
+            last_frame = tmp;
 
             // Decode VQ and apply codebooks to image data
             var my_yp = 0;
@@ -615,6 +621,7 @@ namespace RoQLib
 
             // Skip rest of data (discarding dummy byte)
             stream.Seek(chunkSize - (stream.Position - cpos), SeekOrigin.Current);
+            return true;
         }
     }
 }
