@@ -188,7 +188,7 @@ public class WindowDef
                 catch (Exception e)
                 {
                     _BackgrounVideo = null;
-                    DebugTrace.WriteLine(e.ToString());
+                    Highscores2.DebugTrace.WriteLine(e.ToString());
                     // Not the video, ignore
                 }
             }
@@ -203,7 +203,7 @@ public class WindowDef
             catch (Exception e)
             {
                 _Background = null;
-                DebugTrace.WriteLine(e.ToString());
+                Highscores2.DebugTrace.WriteLine(e.ToString());
                 // Not the video, ignore
             }
         }

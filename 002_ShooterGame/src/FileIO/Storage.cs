@@ -167,7 +167,7 @@ namespace FileIO
                 {
 					if (target == failingAction)
 					{
-						ContentAssembly.DebugTrace.WriteLine(
+						Highscores2.DebugTrace.WriteLine(
 							string.Format("Action failed twice: {0}; skipping.", e.ToString()));
 						failingAction = null;
 					}
@@ -197,7 +197,7 @@ namespace FileIO
             }
             catch (Exception e)
             {
-                ContentAssembly.DebugTrace.WriteLine(e.ToString());
+                Highscores2.DebugTrace.WriteLine(e.ToString());
             }
             return null;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using XmlLib;
 using ShooterGame;
+using ContentAssembly;
 
 namespace GameScript
 {

@@ -119,7 +119,7 @@ namespace GameScript
 		{
 			Retribution game = Program.game;
 			int map = game.GameSave.GameData.mapsUnlocked;
-			if (game.GameMode == Retribution.MODE_CAMPAIGN && map < 4)
+			if (game.GameMode == LocalGameMode.CONQUEST && map < 4)
 			{
 				map = Math.Max(map, game.GameMapIndex+1);
 				game.GameSave.GameData.mapsUnlocked = map;

@@ -31,7 +31,5 @@ namespace Highscores2
         void Marshal(string name, ref bool val);
     }
 
-    public delegate void SessionEstablishedHandler(object sender, SessionEstablishedEventArgs e);
-    public delegate void GamerEventHandler(object sender, GamerEventArgs e);
     public delegate void PacketFunc(LocalNetworkGamer player, PacketReader reader, NetworkGamer sender, byte type);
 }

@@ -9,8 +9,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Particle3D;
 using ContentAssembly;
-using ContentAssembly.Game;
-using RoQLib.XML;
 
 namespace ShooterGame
 {

@@ -42,7 +42,7 @@ namespace ShooterGame
         {
             if (CanDamage)
             {
-                if (WeakPointBounds.Intersects(attacker.AbsBounds) || type >= BulletManager.WeaponType.PLAYER_BLAST)
+                if (WeakPointBounds.Intersects(attacker.AbsBounds) || type >= BulletManager.WeaponType.CONTACT)
                 {
                     base.ApplyDamage(attacker, ammount, type);
                     return;
@@ -306,7 +306,7 @@ namespace ShooterGame
 
             foreach (Entity p0 in BulletManager.SpawnedBullets)
             {
-                if (p0.Team != Team.ENEMY)
+                if (p0.Team != EntityTeam.TEAM_ENEMY)
                 {
                     sphere.Center = p0.AbsBounds.Center;
                     sphere.Radius = p0.AbsBounds.Radius * 3;

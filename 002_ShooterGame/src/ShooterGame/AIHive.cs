@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ContentAssembly;
-using Curves;
+using Particle3D;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -77,7 +77,7 @@ namespace ShooterGame
         }
         public override void ApplyDamage(Entity attacker, int ammount, BulletManager.WeaponType type)
         {
-            if (type > BulletManager.WeaponType.MINE || Intersects(attacker.AbsBounds.Center, attacker.AbsBounds.Radius) != null)
+            if (type > BulletManager.WeaponType.ENEMY_PLASMAGUN || Intersects(attacker.AbsBounds.Center, attacker.AbsBounds.Radius) != null)
             {
                 base.ApplyDamage(attacker, ammount, type);
                 return;

@@ -1,6 +1,5 @@
 using System;
 using ContentAssembly;
-using Curves;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Particle3D;

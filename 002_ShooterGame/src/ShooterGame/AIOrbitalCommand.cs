@@ -224,15 +224,15 @@ namespace ShooterGame
             else if (CurrentStage == AIBossStage.STAGE2)
             {
                 /* Hard enougn */
-                CallReenforcements(typeof(Asteroid), "Random", 20, Mech.ENTITY_HITFADETIME);
+                CallReenforcements(typeof(Asteroid), "Random", 20, Entity.ENTITY_HITFADETIME);
                 CallReenforcements(typeof(AsteroidCluster), "Random", 4);
 
-                CallReenforcements(typeof(AISnake), "Circle", 10, Mech.ENTITY_HITFADETIME);
+                CallReenforcements(typeof(AISnake), "Circle", 10, Entity.ENTITY_HITFADETIME);
                 CallReenforcements(typeof(AILancer), "Random", 6, 1.0f);
             }
             else if (CurrentStage == AIBossStage.STAGE1)
             {
-                CallReenforcements(typeof(Asteroid), "Random", 50, Mech.ENTITY_HITFADETIME);
+                CallReenforcements(typeof(Asteroid), "Random", 50, Entity.ENTITY_HITFADETIME);
                 CallReenforcements(typeof(AIWeaver), "Random", 10);
             }
         }
@@ -866,7 +866,7 @@ namespace ShooterGame
                 bullet.Velocity = GameUtil.CreateAngularVelocity(cos, sin, 0.25f);
 
             }
-            WeaponTimer = MathHelper.Lerp(Mech.ENTITY_HITFADETIME, 0.5f, Math.Max(0,Health / (MAX_HEALTH * CurWave)));
+            WeaponTimer = MathHelper.Lerp(Entity.ENTITY_HITFADETIME, 0.5f, Math.Max(0,Health / (MAX_HEALTH * CurWave)));
         }
 
 

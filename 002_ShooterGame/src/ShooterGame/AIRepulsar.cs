@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ContentAssembly;
-using Curves;
-using ShooterGame.Props;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Particle3D;
@@ -122,7 +120,7 @@ namespace ShooterGame
 
         public override void ApplyDamage(Entity attacker, int ammount, BulletManager.WeaponType type)
         {
-            if (type > BulletManager.WeaponType.MINE || WeakPointBounds.Intersects(attacker.AbsBounds))
+            if (type > BulletManager.WeaponType.ENEMY_PLASMAGUN || WeakPointBounds.Intersects(attacker.AbsBounds))
             {
                 base.ApplyDamage(attacker, ammount, type);
                 return;
@@ -155,7 +153,7 @@ namespace ShooterGame
             var currRot = GameUtil.GetChaseOrientation(Origin, target.LinearOrigin);
             var diff    = Quaternion.Inverse(Orientation) * currRot;
             var dist    = diff.X * diff.X + diff.Y * diff.Y + diff.Z * diff.Z;
-            return (dist <= EntityComponent.ENTITY_HITFADETIME);
+            return (dist <= Entity.ENTITY_HITFADETIME);
         }
 
         private void EnableEngineTrail(Boolean enabled)

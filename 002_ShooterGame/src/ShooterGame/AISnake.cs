@@ -107,7 +107,7 @@ namespace ShooterGame
 		{	
 			//make sure its not too far away
 			BoundingSphere hb = HeadBounds;
-			if(type>BulletManager.WeaponType.SHOT_SHOTGUN || hb.Intersects(attacker.AbsBounds))
+			if(type>BulletManager.WeaponType.ENEMY_PLASMAGUN || hb.Intersects(attacker.AbsBounds))
 			{
 				base.ApplyDamage(attacker, ammount, type);
 			}

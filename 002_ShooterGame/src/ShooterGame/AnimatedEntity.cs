@@ -12,7 +12,6 @@ using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Net;
 using ShooterGame;
 using Collision;
-using GameAttributes;
 using ContentAssembly;
 
 namespace ShooterGame

@@ -130,7 +130,7 @@ namespace ShooterGame
             if (IsInteractable == true && checkAvoidanceTimer <= 0)
             {
                 Quaternion avoidanceQuaternion = Quaternion.Identity;
-                if (GameUtil.GetSteeringAngle(null, this, Bounds.Radius, 0.001f, out avoidanceQuaternion) == true)
+                if (GameUtil.GetSteeringAngle(null, this, Bounds.Radius, 0.001f, ref avoidanceQuaternion) == true)
                 {
                     ApplyAvoidanceForces(avoidanceQuaternion);
                 }

@@ -36,7 +36,7 @@ namespace ShooterGame
         public override void OnChildKilled(Entity attacker, Entity child, BulletManager.WeaponType type)
         {
             /// Spawn a loose asteroid with a velocity scaled by the cluster's size.
-            if (type <= BulletManager.WeaponType.PLASMA)
+            if (type <= BulletManager.WeaponType.ENEMY_PLASMAGUN)
             {
                 const int SPAWNSMALLERCLUSTER = 1;
                 float Velocityscale = (AbsBounds.Radius / 2500);
@@ -239,7 +239,7 @@ namespace ShooterGame
                 if (checkAvoidanceTimer <= 0)
                 {
                     Quaternion avoidanceQuaternion = Quaternion.Identity;
-                    if (GameUtil.GetSteeringAngle(null, this, Bounds.Radius, 0.001f, out avoidanceQuaternion) == true)
+                    if (GameUtil.GetSteeringAngle(null, this, Bounds.Radius, 0.001f, ref avoidanceQuaternion) == true)
                     {
                         Quaternion relativeForces = Origin * Quaternion.Inverse(avoidanceQuaternion);
                         Vector3 outsideTangent = GameUtil.GetLinearOrigin(relativeForces);

@@ -75,7 +75,7 @@ namespace ShooterGame
                 base.UpdatePhysics(frametime);// update bounds
 
                 //check intersection
-                if (Team != TeamType.PLAYER_TEAM)// AIs can hurt the player
+                if (Team != EntityTeam.TEAM_PLAYER)// AIs can hurt the player
                 {
                     Player localPlayer = Program.game.LocalPlayer;
                     if (localPlayer.IsInteractable)

@@ -13,7 +13,6 @@ using ContentAssembly;
 using ShooterGame;
 using Collision;
 using Particle3D;
-using GameAttributes;
 using GameScript;
 using SpawnPattern;
 
@@ -261,8 +260,9 @@ namespace ShooterGame
             Vector3 entityOrigin = LinearOrigin;
             CollisionGrid.CollisionResult list = QueryObstacles(entityOrigin, pushRadius);
             {
-                foreach (Entity entity in list.Data)
+                for (int i = 0; i < list.Data.Count; i++)
                 {
+                    Entity entity = list.Data[i];
                     bool isAsteroid = ((entity is Asteroid) || (entity is AsteroidCluster));
 
                     if (entity != this && entity.IsInteractable)
@@ -367,7 +367,7 @@ namespace ShooterGame
             {
                 if (type == BulletManager.WeaponType.BOMB)
                 {
-                    ParticleManager.AddSimpleExplosion(origin, transform, 8);
+                    ParticleManager.AddSimpleExplosion(origin, transform, 8, 0);
                 }
                 else
                 {

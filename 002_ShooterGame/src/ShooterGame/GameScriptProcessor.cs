@@ -5,7 +5,7 @@ namespace ShooterGame
 {
     public class GameScriptProcessor 
     {
-        List<ShooterGame.GameScript.GameScriptEvent> scriptedProcessor;
+        List<GameScript.GameScriptEvent> scriptedProcessor;
 
         public bool Empty()
         {
@@ -18,9 +18,9 @@ namespace ShooterGame
             int totalSpawns = 0;
             for (var i = scriptedProcessor.Count - 1; i >= 0; --i)
             {
-                if (scriptedProcessor[i].GetType() == typeof(ShooterGame.GameScript.Pattern))
+                if (scriptedProcessor[i].GetType() == typeof(GameScript.Pattern))
                 {
-                    ShooterGame.GameScript.Pattern pattern = scriptedProcessor[i] as ShooterGame.GameScript.Pattern;
+                    GameScript.Pattern pattern = scriptedProcessor[i] as GameScript.Pattern;
                     SpawnPattern.SpawnPatternEvent spawnPattern = pattern.ParseScript(pattern.Data);
                     delay += (spawnPattern.delaytime * spawnPattern.count);
                     if (GameSpawn.AllEnemyTypes.ContainsKey(spawnPattern.spawn))
@@ -29,9 +29,9 @@ namespace ShooterGame
                         totalSpawns += (spawnPattern.count * (GameSpawn.MAX_AISPAWNS / spawnCount));
                     } 
                 }
-                else if (scriptedProcessor[i].GetType() == typeof(ShooterGame.GameScript.Wait))
+                else if (scriptedProcessor[i].GetType() == typeof(GameScript.Wait))
                 {
-                    ShooterGame.GameScript.Wait delayTimer = scriptedProcessor[i] as ShooterGame.GameScript.Wait;
+                    GameScript.Wait delayTimer = scriptedProcessor[i] as GameScript.Wait;
                     delay += delayTimer.ComputeWaitTime();
                 }
             }
@@ -52,7 +52,7 @@ namespace ShooterGame
             return total;
         }
         
-        public void PushEvent(ShooterGame.GameScript.GameScriptEvent ev)
+        public void PushEvent(GameScript.GameScriptEvent ev)
         {
             ev.IsReset = false;
             scriptedProcessor.Add(ev);
@@ -91,7 +91,7 @@ namespace ShooterGame
         public void RestartSequence()
         {
             // clear all events
-            scriptedProcessor = new List<ShooterGame.GameScript.GameScriptEvent>(); 
+            scriptedProcessor = new List<GameScript.GameScriptEvent>(); 
         }
 
         public void SkipSequence()
@@ -99,7 +99,7 @@ namespace ShooterGame
             if (scriptedProcessor.Count > 0)
             {
                 int lastIndex = (scriptedProcessor.Count - 1);
-                if (scriptedProcessor[lastIndex] is ShooterGame.GameScript.Skippable)
+                if (scriptedProcessor[lastIndex] is GameScript.Skippable)
                 {
                     scriptedProcessor[lastIndex].Exit(true); 
                     scriptedProcessor.RemoveAt(lastIndex);
@@ -119,16 +119,16 @@ namespace ShooterGame
                 { 
                     scriptedProcessor[lastIndex].Enter(); 
                 }
-                ShooterGame.GameScript.GameScriptEvent.Result result = scriptedProcessor[lastIndex].Think(timeElapsed);
-                if (result == ShooterGame.GameScript.GameScriptEvent.Result.POP_CONTINUE || 
-                    result == ShooterGame.GameScript.GameScriptEvent.Result.POP_BREAK)
+                GameScript.GameScriptEvent.Result result = scriptedProcessor[lastIndex].Think(timeElapsed);
+                if (result == GameScript.GameScriptEvent.Result.POP_CONTINUE || 
+                    result == GameScript.GameScriptEvent.Result.POP_BREAK)
                 {
                     scriptedProcessor[lastIndex].Exit(false); 
                     scriptedProcessor.RemoveAt(lastIndex);
                 }
-                if (result == ShooterGame.GameScript.GameScriptEvent.Result.POP_BREAK)
+                if (result == GameScript.GameScriptEvent.Result.POP_BREAK)
                     break;
-                if (result == ShooterGame.GameScript.GameScriptEvent.Result.BREAK)   
+                if (result == GameScript.GameScriptEvent.Result.BREAK)   
                     break; 
             }
         } 

@@ -11,7 +11,7 @@ namespace ShooterGame
         public const int MAX_ENEMIES = 150;
         public const int MAX_ASTEROIDS = 500;
         public const int MAX_BOSSES = 2;
-        static List<ShooterGame.GameScript.GameScriptEvent> scriptedEvents;
+        static List<GameScript.GameScriptEvent> scriptedEvents;
         static int currentScriptedEvent;
 
         static int currentWave = 0;
@@ -77,13 +77,13 @@ namespace ShooterGame
             // Preallocate all pooled entity types
             foreach (Type t in pooledTypes.Keys)
             {
-                if (!ShooterGame.SpawnPattern.SpawnPatternEvent.freeList.ContainsKey(t))
+                if (!SpawnPattern.SpawnPatternEvent.freeList.ContainsKey(t))
                 {
                     int count = pooledTypes[t];
                     for (int i = 0; i < count; ++i)
                     {
-                        Entity newInstance = ShooterGame.SpawnPattern.SpawnPatternEvent.AllocEntity(t, true);
-                        ShooterGame.SpawnPattern.SpawnPatternEvent.FreeEntity(newInstance); 
+                        Entity newInstance = SpawnPattern.SpawnPatternEvent.AllocEntity(t, true);
+                        SpawnPattern.SpawnPatternEvent.FreeEntity(newInstance); 
                     }
                 }
             }
@@ -110,7 +110,7 @@ namespace ShooterGame
             }
 
             Program.game.Hud.ShowWindow("WaveText", gameMode != LocalGameMode.CONQUEST);
-            scriptedEvents = ShooterGame.GameScript.GameSpawnLoader.LoadTemplate(fileName); 
+            scriptedEvents = GameScript.GameSpawnLoader.LoadTemplate(fileName); 
             scriptedProcessor.RestartSequence();
             UpdateWaveText(); 
         }

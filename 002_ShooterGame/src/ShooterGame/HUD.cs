@@ -222,7 +222,7 @@ namespace ShooterGame
                 {
                     string message = "Are you sure you wish to return to Main Menu?";
 
-                    if (Program.game.GameMode == GameMode.MODE_CLASSIC)
+                    if (Program.game.GameMode == LocalGameMode.CONQUEST)
                         message += "\n!! Exiting now will force you to restart this mission. !!";
                     else
                         message += "\n!! Exiting now will restart you at Wave 1 when you return to this mode. !!";
@@ -261,7 +261,7 @@ namespace ShooterGame
 
         public override void Draw()
         {
-            if ((Globals.CaptureMode & GraphicsMode.RENDER_HUD) == 0)
+            if ((Globals.CaptureMode & CaptureFlags.NO_HUD) == 0)
                 base.Draw();
         }
     }

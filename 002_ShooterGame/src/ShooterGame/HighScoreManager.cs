@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using System;
 
-using Retribution.Base;
 using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Graphics;
 

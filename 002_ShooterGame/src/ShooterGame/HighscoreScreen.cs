@@ -87,7 +87,7 @@ namespace ShooterGame
             HighScoreManager highscores = Program.game.Highscores;
             // The filter name serves both as the game-type query value and as the label shown at
             // the top.
-            string sortname = highscores.GetGameTypeFilterName(ScoreFilter);
+            string sortname = highscores.GetGameTypeFilterName(ScoreFilter, string.Empty);
             // Get top 22!
             Highscore[] scores = HighScoreStorage.Instance.QueryHighscores(null,                 // profile name
                                                                            ScoreFilter == HighScoreManager.GameTypeFilter.ANY ? null : sortname, // gametype

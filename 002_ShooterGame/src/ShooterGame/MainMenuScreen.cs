@@ -192,7 +192,7 @@ namespace ShooterGame
             // save state that has left NotLoaded.
             bool installationPresent = Guide.IsTrialMode ||
                 FileIO.Storage.Instance.UserRefusedStorage ||
-                Program.game.GameSave.LoadedState != GameStorage.StorageLoadedState.NotLoaded;
+                Program.game.GameSave.LoadedState != GameStorage.StorageState.INVALID;
 
             // Return, if the save/load storage prompt
             // has to take over the screen.

@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
-using Retribution.Base;
 using Microsoft.Xna.Framework.GamerServices;
 using Highscores2;
 

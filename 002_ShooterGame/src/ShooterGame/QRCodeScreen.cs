@@ -6,15 +6,12 @@ using RoQLib;
 using QRCode4CS;
 
 using ContentAssembly;
-using Curves;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Particle3D;
-using ShooterGame.Props;
 using Color = Microsoft.Xna.Framework.Color;
-using Curve = Curves.Curve;
 
 namespace ShooterGame
 {
@@ -33,7 +30,7 @@ namespace ShooterGame
             : base("GUI/QRCode", controller)
         {
             this.ScoreFilter = ScoreCode.QRC_MOSTRECENT;
-            this.ScreenEffect.Dissolve(BlendState.NonPremultiplied, 0.0d, 0.0d, 0.2d, Color.Black, Color.Black);
+            ScreenEffect.Dissolve(BlendState.NonPremultiplied, 0.0d, 0.0d, 0.2d, Color.Black, Color.Black);
         }
 
         ~QRCodeScreen()

@@ -11,7 +11,6 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Storage;
-using Microsoft.Xna.Framework.Video;
 #endregion
 
 namespace ShooterGame
@@ -64,7 +63,7 @@ namespace ShooterGame
             if (Vector3.Dot(bounds.Center, camera.inv_view.Translation) >= 0)
                 return true;
 
-            return camera.IsVisible(bounds) != ContainmentType.Disjoint;
+            return camera.IsVisible(bounds) != (int)ContainmentType.Disjoint;
         }
 
         public static bool LineIntersection(Vector2 p1a, Vector2 p1b, Vector2 p2a, Vector2 p2b, ref Vector2 intersection)
@@ -95,15 +94,15 @@ namespace ShooterGame
 
         public static Vector2 ClampToScreen(Vector2 Origin)
         {
-            Origin.X = MathHelper.Clamp(Origin.X, (-ScreenManager.GAME_WIDTH / 2), (ScreenManager.GAME_WIDTH / 2));
-            Origin.Y = MathHelper.Clamp(Origin.Y, (-ScreenManager.GAME_HEIGHT / 2), (ScreenManager.GAME_HEIGHT / 2));
+            Origin.X = MathHelper.Clamp(Origin.X, (-Globals.ScreenResolution.VirtualWidth / 2), (Globals.ScreenResolution.VirtualWidth / 2));
+            Origin.Y = MathHelper.Clamp(Origin.Y, (-Globals.ScreenResolution.VirtualHeight / 2), (Globals.ScreenResolution.VirtualHeight / 2));
             return Origin;
         }
 
         public static Vector2 ClampToScreen(Vector2 Origin, float radius)
         {
-            Origin.X = MathHelper.Clamp(Origin.X, (-(ScreenManager.GAME_WIDTH / 2) - radius), ((ScreenManager.GAME_WIDTH / 2) + radius));
-            Origin.Y = MathHelper.Clamp(Origin.Y, (-(ScreenManager.GAME_HEIGHT / 2) - radius), ((ScreenManager.GAME_HEIGHT / 2) + radius));
+            Origin.X = MathHelper.Clamp(Origin.X, (-(Globals.ScreenResolution.VirtualWidth / 2) - radius), ((Globals.ScreenResolution.VirtualWidth / 2) + radius));
+            Origin.Y = MathHelper.Clamp(Origin.Y, (-(Globals.ScreenResolution.VirtualHeight / 2) - radius), ((Globals.ScreenResolution.VirtualHeight / 2) + radius));
             return Origin;
         }
 

@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.GamerServices;
 using ContentAssembly;
-using GameStorage;
 using Microsoft.Xna.Framework.Graphics;
 
 namespace ShooterGame
@@ -55,7 +54,7 @@ namespace ShooterGame
 		}
 		public void RefreshIcons()
 		{
-			SaveGameData saveGameData = Program.game.GameSave.GameData;
+			GameStorage.SaveGameData saveGameData = Program.game.GameSave.GameData;
 			int earnedPoints = 0;
 			int totalPoints = 0;
 

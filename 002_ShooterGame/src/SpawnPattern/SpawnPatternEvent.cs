@@ -262,7 +262,7 @@ namespace SpawnPattern
 			}
 			catch (Exception ex)
 			{
-				ContentAssembly.DebugTrace.WriteLine(string.Format("SpawnPatternEvent.AllocEntity() failed: {0}...", ex.ToString()));
+				Highscores2.DebugTrace.WriteLine(string.Format("SpawnPatternEvent.AllocEntity() failed: {0}...", ex.ToString()));
 			}
 			return entity;
 		}

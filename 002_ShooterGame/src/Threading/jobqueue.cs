@@ -132,7 +132,7 @@ namespace Threading
             }
             catch (Exception e)
             {
-                DebugTrace.WriteLine(e.ToString());
+                Highscores2.DebugTrace.WriteLine(e.ToString());
             }
 
             while (initialized)
@@ -152,7 +152,7 @@ namespace Threading
                         {
                             if (action == me.failingAction)
                             {
-                                DebugTrace.WriteLine(string.Format("Action failed twice: {0}; skipping.", e.ToString()));
+                                Highscores2.DebugTrace.WriteLine(string.Format("Action failed twice: {0}; skipping.", e.ToString()));
                                 me.failingAction = null;
                             }
                             else
