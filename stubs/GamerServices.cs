@@ -109,12 +109,13 @@ namespace Microsoft.Xna.Framework.GamerServices
         public SignedInGamer Gamer { get; private set; }
     }
 
-    /// <summary>The component that ran the Xbox Live services; the local profile needs no work.</summary>
+    /// <summary>The component that ran the console's services: here it plugs in the stand-in controller.</summary>
     public class GamerServicesComponent : GameComponent
     {
         public GamerServicesComponent(Game game)
             : base(game)
         {
+            Microsoft.Xna.Framework.Input.VirtualGamePad.Attach();
         }
     }
 

@@ -281,8 +281,8 @@ namespace ShooterGame
         /// Fixed at four entries, indexed by (int)PlayerIndex. Before the first Update each entry
         /// is a default state that reports disconnected with nothing pressed.
         /// </summary>
-        private static GamePadState[] currentGamePadStates = new GamePadState[4];
-        private static GamePadState[] previousGamePadStates = new GamePadState[4];
+        private static GamePadState[] currentGamePadStates = new GamePadState[8]; // one per PlayerIndex, which goes to Eight in MonoGame
+        private static GamePadState[] previousGamePadStates = new GamePadState[8];
 
         /// <summary>
         /// Rumble the gamepad
