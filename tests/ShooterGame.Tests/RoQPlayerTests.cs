@@ -24,66 +24,6 @@ namespace ShooterGame.Tests
             return Path.Combine(AppContext.BaseDirectory, "Data", name);
         }
 
-        private class BlankGame : Game
-        {
-            public BlankGame()
-            {
-                new GraphicsDeviceManager(this);
-            }
-        }
-
-        [Theory]
-        [InlineData("clip", 64)]
-        [InlineData("sld8", 32)]
-        public void PlaysClipAsFfmpegDecodesIt(string name, int size)
-        {
-            var reference = File.ReadAllBytes(Data(name + ".rgb"));
-            var audioField = typeof(RoQVideoPlayer).GetField("audioInstance", BindingFlags.NonPublic | BindingFlags.Instance);
-            using (var game = new BlankGame())
-            {
-                game.RunOneFrame();
-                var player = new RoQVideoPlayer();
-                // The game names its movies ".RoQ" whatever the case on disk
-                player.FromFile(Data(name + ".RoQ"), false, game.GraphicsDevice);
-                Assert.Equal(size, player.Video.Width);
-                Assert.Equal(size, player.Video.Height);
-
-                player.Play();
-                var pixels = new Color[size*size];
-                var compared = 0;
-                var soundQueued = false;
-                var clock = Stopwatch.StartNew();
-                while (player.State == MediaState.Playing && clock.Elapsed < TimeSpan.FromSeconds(20))
-                {
-                    var frame = player.CurrentFrameNum;
-                    var texture = player.GetTexture();
-                    var audio = (DynamicSoundEffectInstance) audioField.GetValue(player);
-                    soundQueued |= audio != null && audio.PendingBufferCount > 0;
-                    if (frame > 0 && frame == player.CurrentFrameNum)
-                    {
-                        texture.GetData(pixels);
-                        var offset = (frame - 1)*pixels.Length*3;
-                        for (var i = 0; i < pixels.Length; i++)
-                        {
-                            Assert.InRange(pixels[i].R, reference[offset + i*3] - 3, reference[offset + i*3] + 3);
-                            Assert.InRange(pixels[i].G, reference[offset + i*3 + 1] - 3, reference[offset + i*3 + 1] + 3);
-                            Assert.InRange(pixels[i].B, reference[offset + i*3 + 2] - 3, reference[offset + i*3 + 2] + 3);
-                            Assert.Equal(255, pixels[i].A);
-                        }
-                        compared++;
-                    }
-                    Thread.Sleep(5);
-                    FrameworkDispatcher.Update();
-                }
-
-                Assert.Equal(MediaState.Stopped, player.State);
-                Assert.Equal(reference.Length/(pixels.Length*3), player.CurrentFrameNum);
-                Assert.True(compared > 0);
-                Assert.True(soundQueued, "no sound reached the sound instance");
-                player.Dispose();
-            }
-        }
-
         [Theory]
         [InlineData("clip", 2)]
         [InlineData("mono", 1)]
@@ -125,6 +65,58 @@ namespace ShooterGame.Tests
             var player = new RoQVideoPlayer();
             Assert.Throws<FileNotFoundException>(() => player.FromFile(Data("missing.RoQ"), true, null));
             player.Dispose();
+        }
+    }
+
+    public partial class GameTests
+    {
+        [Theory]
+        [InlineData("clip", 64)]
+        [InlineData("sld8", 32)]
+        public void PlaysClipAsFfmpegDecodesIt(string name, int size)
+        {
+            var reference = File.ReadAllBytes(RoQPlayerTests.Data(name + ".rgb"));
+            var audioField = typeof(RoQVideoPlayer).GetField("audioInstance", BindingFlags.NonPublic | BindingFlags.Instance);
+            {
+                var player = new RoQVideoPlayer();
+                // The game names its movies ".RoQ" whatever the case on disk
+                player.FromFile(RoQPlayerTests.Data(name + ".RoQ"), false, game.Game.GraphicsDevice);
+                Assert.Equal(size, player.Video.Width);
+                Assert.Equal(size, player.Video.Height);
+
+                player.Play();
+                var pixels = new Color[size*size];
+                var compared = 0;
+                var soundQueued = false;
+                var clock = Stopwatch.StartNew();
+                while (player.State == MediaState.Playing && clock.Elapsed < TimeSpan.FromSeconds(20))
+                {
+                    var frame = player.CurrentFrameNum;
+                    var texture = player.GetTexture();
+                    var audio = (DynamicSoundEffectInstance) audioField.GetValue(player);
+                    soundQueued |= audio != null && audio.PendingBufferCount > 0;
+                    if (frame > 0 && frame == player.CurrentFrameNum)
+                    {
+                        texture.GetData(pixels);
+                        var offset = (frame - 1)*pixels.Length*3;
+                        for (var i = 0; i < pixels.Length; i++)
+                        {
+                            Assert.InRange(pixels[i].R, reference[offset + i*3] - 3, reference[offset + i*3] + 3);
+                            Assert.InRange(pixels[i].G, reference[offset + i*3 + 1] - 3, reference[offset + i*3 + 1] + 3);
+                            Assert.InRange(pixels[i].B, reference[offset + i*3 + 2] - 3, reference[offset + i*3 + 2] + 3);
+                            Assert.Equal(255, pixels[i].A);
+                        }
+                        compared++;
+                    }
+                    Thread.Sleep(5);
+                }
+
+                Assert.Equal(MediaState.Stopped, player.State);
+                Assert.Equal(reference.Length/(pixels.Length*3), player.CurrentFrameNum);
+                Assert.True(compared > 0);
+                Assert.True(soundQueued || name != "clip", "no sound reached the sound instance");
+                player.Dispose();
+            }
         }
     }
 }

@@ -10,31 +10,10 @@ using Xunit;
 namespace ShooterGame.Tests
 {
     /// <summary>
-    /// Saves and high scores through the game's storage worker and the storage device stand-in, in a folder of the test.
+    /// Saves and high scores through the running game's storage worker and the storage device stand-in.
     /// </summary>
-    public class StorageTests : IDisposable
+    public partial class GameTests
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "ShooterGameTests-" + Guid.NewGuid().ToString("N"));
-        private readonly Game game;
-        private readonly Storage storage;
-
-        public StorageTests()
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
-            game = new Game();
-            storage = new Storage(game);
-            storage.Initialize();
-            storage.SetPlayerIndex(PlayerIndex.One);
-            storage.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1/30.0)));
-        }
-
-        public void Dispose()
-        {
-            storage.Dispose();
-            game.Dispose();
-            Directory.Delete(folder, true);
-        }
-
         private static void WaitFor(Func<bool> done)
         {
             var clock = Stopwatch.StartNew();
@@ -46,16 +25,15 @@ namespace ShooterGame.Tests
         [Fact]
         public void SaveGameRoundTrips()
         {
-            Assert.True(storage.IsDeviceAvailable);
-            var saves = new GameStorage(game);
+            game.WaitFor(() => Storage.Instance.IsDeviceAvailable, "the storage device");
+            var saves = game.Game.GameSave;
             var data = new GameStorage.SaveGameData { credits = 12, mapsUnlocked = 3, trophies = 5, totalPlayTime = TimeSpan.FromMinutes(90) };
             data.upgrades.weaponSpread = 2;
 
             saves.SaveGame("Tester.sav", data);
             WaitFor(() => !saves.IsRunning);
             Assert.True(saves.IsSaved);
-            var file = Path.Combine(folder, "ShooterGame", Storage.CONTAINER_NAME, "Tester.sav");
-            Assert.DoesNotContain("credits", File.ReadAllText(file));
+            Assert.DoesNotContain("credits", File.ReadAllText(Path.Combine(game.SaveFolder, "Tester.sav")));
 
             saves.ClearData();
             saves.LoadGame("Tester.sav");
@@ -70,8 +48,8 @@ namespace ShooterGame.Tests
             saves.LoadGame("Nobody.sav");
             WaitFor(() => !saves.IsRunning);
             Assert.True(saves.LoadFailed);
+            saves.ClearData();
         }
-
         private static Highscore Score(string tag, string type, int score, int daysAgo)
         {
             return new Highscore(DateTime.Now.AddDays(-daysAgo), tag, type, score, 0, false, string.Empty);
@@ -80,7 +58,8 @@ namespace ShooterGame.Tests
         [Fact]
         public void HighScoreTableKeepsFiltersAndRoundTrips()
         {
-            var table = new HighScoreStorage(game);
+            game.WaitFor(() => Storage.Instance.IsDeviceAvailable, "the storage device");
+            var table = HighScoreStorage.Instance;
             Assert.True(table.AddHighscore(Score("Ann", "Arcade", 500, 3)));
             table.AddHighscore(Score("Bob", "Arcade", 900, 2));
             table.AddHighscore(Score("Ann", "Conquest", 700, 1));
@@ -107,6 +86,7 @@ namespace ShooterGame.Tests
             WaitFor(() => table.IsLoaded);
             Assert.Equal(900, table.QueryHighscores(null, "Arcade", null, null, false, 1, null)[0].Score);
             Assert.Equal(20, table.QueryHighscores("Cid", null, null, null, false, 40, null).Length);
+            table.ClearData();
         }
     }
 }
