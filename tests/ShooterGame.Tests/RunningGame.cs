@@ -141,6 +141,17 @@ namespace ShooterGame.Tests
             return WaitForScreen<MainMenuScreen>();
         }
 
+        /// <summary>
+        /// Moves the highlight down a menu to the entry with that tooltip, and chooses it.
+        /// </summary>
+        public void Choose(GameScreen menu, string tooltip)
+        {
+            for (var i = 0; i < 20 && Window(menu, "ToolTip").Text != tooltip; i++)
+                Press(Down);
+            Assert.Equal(tooltip, Window(menu, "ToolTip").Text);
+            Press(Enter);
+        }
+
         [StructLayout(LayoutKind.Explicit, Size = 56)]
         private struct KeyboardEvent
         {

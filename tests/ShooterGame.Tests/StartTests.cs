@@ -48,11 +48,7 @@ namespace ShooterGame.Tests
         [Fact]
         public void LeavesByExit()
         {
-            var menu = game.ToMainMenu();
-            game.Press(RunningGame.Up);
-            game.WaitFor(() => RunningGame.Window(menu, "ToolTip").Text == "Leave the game.", "the highlight on Exit");
-
-            game.Press(RunningGame.Enter);
+            game.Choose(game.ToMainMenu(), "Leave the game.");
             var prompt = game.WaitForScreen<PromptTrialModeUserScreen>();
             Assert.Equal("Exit", RunningGame.Window(prompt, "ThreeButton").GetWindowByName("OkText").Text);
 
