@@ -72,6 +72,39 @@ namespace ShooterGame.Tests
             }
         }
 
+        private static Entity At(Quaternion origin)
+        {
+            var entity = new Entity { Bounds = new BoundingSphere(Vector3.Zero, 50f), Origin = origin };
+            entity.UpdateBounds();
+            return entity;
+        }
+
+        [Fact]
+        public void CollisionGridFindsWhatIsNearAndNoMore()
+        {
+            var grid = new Collision.CollisionGrid();
+            grid.Initialize(new BoundingBox(new Vector3(-2500), new Vector3(2500)), 9);
+            var here = new[] { At(Quaternion.Identity), At(Quaternion.Identity), At(Quaternion.Identity) };
+            var farSide = At(Quaternion.CreateFromAxisAngle(Vector3.Right, MathHelper.Pi));
+            foreach (var entity in here)
+                grid.SubmitEntity(entity);
+            grid.SubmitEntity(farSide);
+
+            var found = grid.QueryEntities(BoundingBox.CreateFromSphere(here[0].AbsBounds), 10);
+            Assert.Equal(3, found.Data.Count);
+            Assert.False(found.Data.Contains(farSide));
+            grid.FreeHashSet(found);
+
+            found = grid.QueryEntities(BoundingBox.CreateFromSphere(here[0].AbsBounds), 2);
+            Assert.Equal(2, found.Data.Count);
+            grid.FreeHashSet(found);
+
+            grid.ClearGrid();
+            found = grid.QueryEntities(BoundingBox.CreateFromSphere(farSide.AbsBounds), 10);
+            Assert.Equal(0, found.Data.Count);
+            grid.FreeHashSet(found);
+        }
+
         [Fact]
         public void QrCodeHoldsTheScoreLink()
         {
