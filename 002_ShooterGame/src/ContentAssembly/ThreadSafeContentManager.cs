@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
@@ -40,8 +41,11 @@ namespace ContentAssembly
         private static readonly object loadLock = new object();
         private static readonly Dictionary<string, object> assets = new Dictionary<string, object>();
         private static readonly TextureTable proceduralTextures = new TextureTable();
+        private static readonly Type deviceThread = typeof(Game).Assembly.GetType("Microsoft.Xna.Framework.Threading");
         private static readonly MethodInfo runDeviceWork =
-            typeof(Game).Assembly.GetType("Microsoft.Xna.Framework.Threading").GetMethod("Run", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            deviceThread.GetMethod("Run", BindingFlags.Static | BindingFlags.NonPublic, Type.EmptyTypes);
+        private static readonly MethodInfo onDeviceThread =
+            deviceThread.GetMethod("BlockOnUIThread", BindingFlags.Static | BindingFlags.NonPublic, new[] { typeof(Action) });
         private static int mainThreadId;
         private static Texture2D white;
 
@@ -125,7 +129,7 @@ namespace ContentAssembly
         }
 
         /// <summary>
-        /// Runs a call that makes graphics resources, one at a time with the loads.
+        /// Runs a call that makes graphics resources, one at a time with the loads, on the main thread.
         /// </summary>
         public static T SafeCall<T>(Func<T> call)
         {
@@ -134,7 +138,26 @@ namespace ContentAssembly
                 runDeviceWork.Invoke(null, null);
             try
             {
-                return call();
+                if (onMainThread)
+                    return call();
+
+                // The whole call in one go on the main thread, rather than each of its device calls a frame apart
+                var result = default(T);
+                Exception failure = null;
+                onDeviceThread.Invoke(null, new object[] { (Action) delegate()
+                {
+                    try
+                    {
+                        result = call();
+                    }
+                    catch (Exception e)
+                    {
+                        failure = e;
+                    }
+                } });
+                if (failure != null)
+                    ExceptionDispatchInfo.Capture(failure).Throw();
+                return result;
             }
             finally
             {
