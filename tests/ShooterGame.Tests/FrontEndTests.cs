@@ -184,5 +184,42 @@ namespace ShooterGame.Tests
                 game.ToMainMenu();
             }
         }
+    
+        [Fact]
+        public void SpecialFeaturesPlayCommentariesPagesAndMovies()
+        {
+            var menu = game.ToMainMenu();
+            Assert.False(Enabled((MenuScreen) menu, "Trophies"));
+            SetPaid(true);
+            try
+            {
+                game.WaitFor(() => Enabled((MenuScreen) menu, "Trophies"), "Trophies open to buyers");
+                game.Choose(menu, "Trophies, commentaries and special features.");
+                var features = game.WaitForScreen<SpecialFeaturesScreen>();
+                Assert.Matches(@"^\d+/\d+$", RunningGame.Window(features, "TotalPoints").Text);
+                Assert.True(RunningGame.Window(features, "Campaign").GetWindowByName("Status").Visible);
+
+                game.Choose(features, "Commentary: Introduction.");
+                var player = game.WaitForScreen<AudioPlayerScreen>();
+                Assert.Equal("Introduction", RunningGame.Window(player, "Speaker").Text);
+                game.WaitFor(() => game.Top<AudioPlayerScreen>() == null, "the commentary to end");
+
+                game.Choose(features, "The Ashlands.");
+                game.WaitForScreen<PromptScreen>();
+                game.Press(RunningGame.Escape);
+                game.WaitFor(() => game.Top<PromptScreen>() == null, "the page to close");
+
+                game.Choose(features, "Tips.");
+                game.WaitForScreen<MoviePlayerScreen>();
+                game.WaitFor(() => game.Top<MoviePlayerScreen>() == null, "the movie to end", 30);
+            }
+            finally
+            {
+                SetPaid(false);
+                typeof(Retribution).GetProperty("WasTrialMode").SetValue(game.Game, true);
+                game.ToMainMenu();
+                game.Game.GameSave.ClearData();
+            }
+        }
     }
 }
