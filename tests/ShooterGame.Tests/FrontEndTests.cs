@@ -28,9 +28,9 @@ namespace ShooterGame.Tests
         private void PressPad(int button)
         {
             VirtualGamePad.SetButton(button, true);
-            Thread.Sleep(150);
+            game.WaitFrames(2);
             VirtualGamePad.SetButton(button, false);
-            Thread.Sleep(150);
+            game.WaitFrames(2);
         }
 
         private ModeSelectScreen ToModeSelect()

@@ -67,10 +67,13 @@ namespace ShooterGame.Tests
             Assert.Fail("Waited in vain for " + what);
         }
 
+        /// <summary>
+        /// Waits for a screen of that type to be there, and taking input if it takes any.
+        /// </summary>
         public T WaitForScreen<T>() where T : GameScreen
         {
             T screen = null;
-            WaitFor(() => (screen = Top<T>()) != null, typeof(T).Name);
+            WaitFor(() => (screen = Top<T>()) != null && (screen.IsActive || !screen.WantsInput), typeof(T).Name);
             return screen;
         }
 
@@ -88,14 +91,20 @@ namespace ShooterGame.Tests
         }
 
         /// <summary>
-        /// A key pressed and let go, long enough for the game to see both.
+        /// A key pressed and let go, each held for two of the game's frames, so that the game sees both.
         /// </summary>
         public void Press(int key)
         {
             Send(0x300, key);
-            Thread.Sleep(150);
+            WaitFrames(2);
             Send(0x301, key);
-            Thread.Sleep(150);
+            WaitFrames(2);
+        }
+
+        public void WaitFrames(int frames)
+        {
+            var start = Globals.gameTime.TotalGameTime;
+            WaitFor(() => HasExited || Globals.gameTime.TotalGameTime >= start + TimeSpan.FromSeconds(frames/30.0), frames + " frames");
         }
 
         /// <summary>
