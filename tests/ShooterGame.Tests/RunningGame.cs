@@ -101,6 +101,27 @@ namespace ShooterGame.Tests
             WaitFrames(2);
         }
 
+        public void KeyDown(int key)
+        {
+            Send(0x300, key);
+        }
+
+        public void KeyUp(int key)
+        {
+            Send(0x301, key);
+        }
+
+        /// <summary>
+        /// A key held down for that many of the game's frames.
+        /// </summary>
+        public void Hold(int key, int frames)
+        {
+            Send(0x300, key);
+            WaitFrames(frames);
+            Send(0x301, key);
+            WaitFrames(1);
+        }
+
         public void WaitFrames(int frames)
         {
             var start = Globals.gameTime.TotalGameTime;

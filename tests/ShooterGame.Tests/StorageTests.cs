@@ -60,6 +60,7 @@ namespace ShooterGame.Tests
         {
             game.WaitFor(() => Storage.Instance.IsDeviceAvailable, "the storage device");
             var table = HighScoreStorage.Instance;
+            table.ClearData();
             Assert.True(table.AddHighscore(Score("Ann", "Arcade", 500, 3)));
             table.AddHighscore(Score("Bob", "Arcade", 900, 2));
             table.AddHighscore(Score("Ann", "Conquest", 700, 1));

@@ -81,7 +81,8 @@ namespace ContentAssembly
         }
 
         /// <summary>
-        /// Makes the shared resources, once the graphics device exists.
+        /// Makes the shared resources once the graphics device exists, and reads the whole content up front: the
+        /// device only takes work on the main thread, and the game loads on worker threads while it waits for them.
         /// </summary>
         public static void LoadContent()
         {
@@ -91,6 +92,13 @@ namespace ContentAssembly
                 texture.SetData(new[] { Color.White });
                 return texture;
             });
+
+            var root = Path.Combine(AppContext.BaseDirectory, instance.RootDirectory);
+            foreach (var file in Directory.GetFiles(root, "*.xnb", SearchOption.AllDirectories))
+            {
+                var name = Path.ChangeExtension(Path.GetRelativePath(root, file), null).Replace('\\', '/');
+                SafeCall(() => instance.Load<object>(name));
+            }
         }
 
         /// <summary>
@@ -108,7 +116,9 @@ namespace ContentAssembly
 
             try
             {
-                return SafeCall(delegate()
+                // What was read before needs no device: it is only made into the type asked for
+                var needsDevice = typeof(T) != typeof(XmlNode) && !instance.LoadedAssets.ContainsKey(name);
+                return OneAtATime(needsDevice, delegate()
                 {
                     object asset;
                     lock (assets)
@@ -133,12 +143,17 @@ namespace ContentAssembly
         /// </summary>
         public static T SafeCall<T>(Func<T> call)
         {
+            return OneAtATime(true, call);
+        }
+
+        private static T OneAtATime<T>(bool needsDevice, Func<T> call)
+        {
             var onMainThread = Thread.CurrentThread.ManagedThreadId == mainThreadId;
             while (!Monitor.TryEnter(loadLock, onMainThread ? 1 : Timeout.Infinite))
                 runDeviceWork.Invoke(null, null);
             try
             {
-                if (onMainThread)
+                if (onMainThread || !needsDevice)
                     return call();
 
                 // The whole call in one go on the main thread, rather than each of its device calls a frame apart

@@ -89,23 +89,27 @@ namespace Particle3D
 
             lock (corners)
                 particles = new ParticleVertex[settings.MaxParticles*4];
-            ThreadSafeContentManager.SafeCall(delegate()
+        }
+
+        /// <summary>
+        /// The vertex and index buffers, made on the main thread when the system first draws: systems can be made on
+        /// worker threads while the main thread waits for them.
+        /// </summary>
+        private void CreateBuffers()
+        {
+            vertexBuffer = new DynamicVertexBuffer(device, ParticleVertex.VertexDeclaration, particles.Length, BufferUsage.WriteOnly);
+            var indices = new ushort[settings.MaxParticles*6];
+            for (var i = 0; i < settings.MaxParticles; i++)
             {
-                vertexBuffer = new DynamicVertexBuffer(device, ParticleVertex.VertexDeclaration, particles.Length, BufferUsage.WriteOnly);
-                var indices = new ushort[settings.MaxParticles*6];
-                for (var i = 0; i < settings.MaxParticles; i++)
-                {
-                    indices[i*6 + 0] = (ushort) (i*4 + 0);
-                    indices[i*6 + 1] = (ushort) (i*4 + 1);
-                    indices[i*6 + 2] = (ushort) (i*4 + 2);
-                    indices[i*6 + 3] = (ushort) (i*4 + 0);
-                    indices[i*6 + 4] = (ushort) (i*4 + 2);
-                    indices[i*6 + 5] = (ushort) (i*4 + 3);
-                }
-                indexBuffer = new IndexBuffer(device, IndexElementSize.SixteenBits, indices.Length, BufferUsage.WriteOnly);
-                indexBuffer.SetData(indices);
-                return vertexBuffer;
-            });
+                indices[i*6 + 0] = (ushort) (i*4 + 0);
+                indices[i*6 + 1] = (ushort) (i*4 + 1);
+                indices[i*6 + 2] = (ushort) (i*4 + 2);
+                indices[i*6 + 3] = (ushort) (i*4 + 0);
+                indices[i*6 + 4] = (ushort) (i*4 + 2);
+                indices[i*6 + 5] = (ushort) (i*4 + 3);
+            }
+            indexBuffer = new IndexBuffer(device, IndexElementSize.SixteenBits, indices.Length, BufferUsage.WriteOnly);
+            indexBuffer.SetData(indices);
         }
 
         public override void Reset()
@@ -180,7 +184,8 @@ namespace Particle3D
         {
             if (!NeedsUpdates)
                 Update((float) gameTime.ElapsedGameTime.TotalSeconds);
-            if (vertexBuffer == null) return;
+            if (particles == null) return;
+            if (vertexBuffer == null) CreateBuffers();
 
             lock (corners)
             {

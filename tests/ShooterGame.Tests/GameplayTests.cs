@@ -1,0 +1,220 @@
+using System;
+using System.Diagnostics;
+using Xunit;
+
+namespace ShooterGame.Tests
+{
+    /// <summary>
+    /// A session of each mode, played from the stage select with the keyboard.
+    /// </summary>
+    public partial class GameTests
+    {
+        private const int PadBack = 4;
+        private const int LeftCtrl = 0x400000E0, LeftShift = 0x400000E1, RightCtrl = 0x400000E4, RightShift = 0x400000E5;
+
+        private Player Ship
+        {
+            get { return game.Game.LocalPlayer; }
+        }
+
+        private Entity Boss()
+        {
+            foreach (var entity in game.Game.SpawnedEntities.ToArray())
+                if (entity != null && entity.IsBoss && !entity.DeleteEntity) return entity;
+            return null;
+        }
+
+        /// <summary>
+        /// Brings the boss down on the game's thread, as the player's super bombs do.
+        /// </summary>
+        private void BombTheBoss()
+        {
+            Entity boss = null;
+            game.WaitFor(() => (boss = Boss()) != null, "a boss", 120);
+            while (Boss() != null)
+            {
+                var target = Boss();
+                FileIO.Storage.Instance.QueueMainTask(() => target.ApplyDamage(Ship, 100000, BulletManager.WeaponType.BOMB));
+                game.WaitFrames(10);
+            }
+        }
+
+        private void BeginSession(string modeTooltip)
+        {
+            game.Choose(ToModeSelect(), modeTooltip);
+            game.WaitForScreen<PromptTrialModeUserScreen>();
+            game.Press(RunningGame.Escape);
+            game.WaitForScreen<StageSelectScreen>();
+            game.Press(RunningGame.Enter);
+            game.WaitFor(() => game.Game.GameState == LocalGameState.INGAME && game.Game.SpawnedEntities.Count > 0, "enemies in the session");
+        }
+
+        private int Kills
+        {
+            get { return Progress.asteroidsKilled + Progress.enemiesKilled; }
+        }
+
+        /// <summary>
+        /// Fires all round, a second each way, until something is shot down.
+        /// </summary>
+        private void ShootUntilAKill()
+        {
+            var before = Kills;
+            int[] aims = { RunningGame.Up, RunningGame.Right, RunningGame.Down, RunningGame.Left };
+            var clock = Stopwatch.StartNew();
+            for (var i = 0; Kills == before && clock.Elapsed < TimeSpan.FromSeconds(90); i++)
+            {
+                game.Hold(aims[i%4], 30);
+            }
+            Assert.True(Kills > before, "nothing was shot down");
+        }
+
+        private void LeaveSession()
+        {
+            PressPad(PadBack);
+            var box = game.WaitForScreen<MessageBoxScreen>();
+            Assert.Equal("RETURN TO MAIN MENU", RunningGame.Window(box, "Title").Text);
+            game.Press(RunningGame.Enter);
+            game.WaitFor(() => game.Game.GameState == LocalGameState.FRONTEND, "the end of the session");
+        }
+
+        [Fact]
+        public void ArcadePlaysWavesUntilLeft()
+        {
+            BeginSession("Survive wave after wave on a map of your choice.");
+            ShootUntilAKill();
+            game.WaitFor(() => game.Game.LocalPlayer.Highscore > 0, "points for the kill");
+            game.WaitFor(() => GameSpawn.CurrentWave > 0, "the next wave");
+            LeaveSession();
+            game.WaitForScreen<HighscoreScreen>();
+            game.ToMainMenu();
+        }
+
+        [Fact]
+        public void PlayerPausesUpgradesAndSpendsEnergy()
+        {
+            BeginSession("Survive wave after wave on a map of your choice.");
+            try
+            {
+                game.Press(RunningGame.Escape);
+                var pause = game.WaitForScreen<MessageBoxScreen>();
+                Assert.Equal("PAUSED", RunningGame.Window(pause, "Title").Text);
+                var frozen = Ship.Origin;
+                game.Press(RunningGame.Enter);
+                game.WaitFor(() => game.Top<MessageBoxScreen>() == null, "the game to resume");
+
+                game.Press('x');
+                game.WaitForScreen<UpgradeScreen>();
+                game.Press(RunningGame.Escape);
+                game.WaitFor(() => game.Top<UpgradeScreen>() == null, "the upgrades to close");
+
+                // Movement
+                var before = Ship.Origin;
+                game.Hold('d', 15);
+                Assert.NotEqual(before, Ship.Origin);
+
+                // Bomb (half the energy bar), boost (a third) and shield (all of it)
+                Ship.Extend = 1000;
+                game.Press(RightCtrl);
+                game.WaitFor(() => Ship.Extend == 500, "the bomb to be paid for");
+                game.Press(LeftCtrl);
+                game.WaitFor(() => Ship.Extend == 167, "the boost to be paid for");
+                game.Press(LeftShift);
+                Assert.False(Ship.ShieldActive);
+                Ship.Extend = 1000;
+                game.Press(LeftShift);
+                game.WaitFor(() => Ship.ShieldActive && Ship.Extend == 0, "the shield");
+
+                // Overclocked fire burns energy as it shoots
+                Ship.Extend = 1000;
+                Send(RightShift, () => game.Hold(RunningGame.Up, 20));
+                Assert.True(Ship.Extend < 1000, "overclock took no energy");
+            }
+            finally
+            {
+                if (game.Game.GameState == LocalGameState.INGAME)
+                    LeaveSession();
+                game.ToMainMenu();
+            }
+        }
+
+        private void Send(int key, Action whileHeld)
+        {
+            game.KeyDown(key);
+            try
+            {
+                whileHeld();
+            }
+            finally
+            {
+                game.KeyUp(key);
+            }
+        }
+
+        [Fact]
+        public void ConquestTakesTheMapAndUnlocksTheNext()
+        {
+            BeginSession("Take back the four maps one after the other.");
+            // The opening movie can be skipped
+            game.WaitForScreen<MoviePlayerScreen>();
+            game.Press('y');
+            game.WaitFor(() => game.Top<MoviePlayerScreen>() == null, "the movie to be skipped");
+
+            ShootUntilAKill();
+            BombTheBoss();
+            game.WaitFor(() => game.Game.GameState == LocalGameState.FRONTEND, "the map to be taken", 30);
+            Assert.Equal(1, Progress.mapsUnlocked);
+            var stages = game.WaitForScreen<StageSelectScreen>();
+            Assert.True(Enabled(stages, "Map02"));
+            game.ToMainMenu();
+        }
+
+        [Fact]
+        public void RealismEndsInGameOverAndTheHighScores()
+        {
+            BeginSession("One life, no mercy.");
+            // Stand still in the thick of it until the ship is lost
+            game.WaitFor(() => game.Game.GameState == LocalGameState.FRONTEND, "the game to be over", 240);
+            var scores = game.WaitForScreen<HighscoreScreen>();
+            Assert.Contains("Realism", RunningGame.Window(scores, "GameType").GetWindowByName("Text").Text);
+            game.ToMainMenu();
+        }
+
+        [Fact]
+        public void BoughtGameOpensChaosAndBossRush()
+        {
+            var menu = game.ToMainMenu();
+            SetPaid(true);
+            try
+            {
+                Progress.mapsUnlocked = 4;
+                Progress.totalPlayTime = TimeSpan.FromMinutes(1);
+                game.WaitFor(() => game.Game.GameSave.IsSaved, "the purchase to be saved");
+                foreach (var mode in new[] { "Every enemy at once. Unlocked with all four maps.", "One boss after the other. Unlocked with all four maps." })
+                {
+                    game.Choose(game.ToMainMenu(), "Carry on where you left off.");
+                    game.Choose(game.WaitForScreen<ModeSelectScreen>(), mode);
+                    game.WaitForScreen<StageSelectScreen>();
+                    game.Press(RunningGame.Enter);
+                    game.WaitFor(() => game.Game.GameState == LocalGameState.INGAME && game.Game.SpawnedEntities.Count > 0, "enemies");
+                    if (mode.StartsWith("One boss"))
+                    {
+                        var wave = GameSpawn.CurrentWave;
+                        BombTheBoss();
+                        game.WaitFor(() => GameSpawn.CurrentWave > wave, "the next boss wave");
+                    }
+                    else
+                        ShootUntilAKill();
+                    LeaveSession();
+                }
+            }
+            finally
+            {
+                SetPaid(false);
+                typeof(Retribution).GetProperty("WasTrialMode").SetValue(game.Game, true);
+                game.ToMainMenu();
+                game.Game.GameSave.ClearData();
+            }
+        }
+    }
+}
