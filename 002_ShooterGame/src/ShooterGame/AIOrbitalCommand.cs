@@ -325,6 +325,7 @@ namespace ShooterGame
                 beamEmitter.AddParticleSystem(Particle3D.ParticleManager.GetParticleSystem("Particles/Distortion"));
                 beamEmitter.Enabled = false;
                 beamEmitter.Time = 0.5f;
+                beamEmitters.Add(beamEmitter);
             }
 
             /* Set up a new ring emitter test */
