@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using Xunit;
 
@@ -39,7 +40,7 @@ namespace ShooterGame.Tests
             }
         }
 
-        private void BeginSession(string modeTooltip)
+        private void BeginSession(string modeTooltip, bool playsAtOnce = true)
         {
             game.Choose(ToModeSelect(), modeTooltip);
             game.WaitForScreen<PromptTrialModeUserScreen>();
@@ -47,6 +48,8 @@ namespace ShooterGame.Tests
             game.WaitForScreen<StageSelectScreen>();
             game.Press(RunningGame.Enter);
             game.WaitFor(() => game.Game.GameState == LocalGameState.INGAME && game.Game.SpawnedEntities.Count > 0, "enemies in the session");
+            if (playsAtOnce)
+                game.WaitForScreen<HUD>();
         }
 
         private int Kills
@@ -154,7 +157,7 @@ namespace ShooterGame.Tests
         [Fact]
         public void ConquestTakesTheMapAndUnlocksTheNext()
         {
-            BeginSession("Take back the four maps one after the other.");
+            BeginSession("Take back the four maps one after the other.", false);
             // The opening movie can be skipped
             game.WaitForScreen<MoviePlayerScreen>();
             game.Press('y');
@@ -212,6 +215,40 @@ namespace ShooterGame.Tests
             {
                 SetPaid(false);
                 typeof(Retribution).GetProperty("WasTrialMode").SetValue(game.Game, true);
+                game.ToMainMenu();
+                game.Game.GameSave.ClearData();
+            }
+        }
+    
+        [Fact]
+        public void EveryMapOfTheConquestEndsWithItsBoss()
+        {
+            SetPaid(true);
+            try
+            {
+                Progress.totalPlayTime = TimeSpan.FromMinutes(1);
+                game.WaitFor(() => game.Game.GameSave.IsSaved, "the purchase to be saved");
+                foreach (var map in new[] { "Map02", "Map03", "Map04" })
+                {
+                    Progress.mapsUnlocked = 3;
+                    game.Choose(game.ToMainMenu(), "Carry on where you left off.");
+                    game.Choose(game.WaitForScreen<ModeSelectScreen>(), "Take back the four maps one after the other.");
+                    var stages = game.WaitForScreen<StageSelectScreen>();
+                    for (var i = 0; i < 4 && RunningGame.Field<List<WindowDef>>(stages, "menuEntries")[RunningGame.Field<int>(stages, "selectedEntry")].Name != map; i++)
+                        game.Press(RunningGame.Down);
+                    game.Press(RunningGame.Enter);
+                    game.WaitFor(() => game.Game.GameState == LocalGameState.INGAME, "the session on " + map);
+                    BombTheBoss();
+                    game.WaitFor(() => game.Game.GameState == LocalGameState.FRONTEND, map + " to be taken", 60);
+                }
+                Assert.Equal(4, Progress.mapsUnlocked);
+            }
+            finally
+            {
+                SetPaid(false);
+                typeof(Retribution).GetProperty("WasTrialMode").SetValue(game.Game, true);
+                if (game.Game.GameState == LocalGameState.INGAME)
+                    LeaveSession();
                 game.ToMainMenu();
                 game.Game.GameSave.ClearData();
             }
