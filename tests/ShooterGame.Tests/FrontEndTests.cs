@@ -86,8 +86,7 @@ namespace ShooterGame.Tests
             }
             finally
             {
-                SetPaid(false);
-                typeof(Retribution).GetProperty("WasTrialMode").SetValue(game.Game, true);
+                BackToTrial();
                 game.ToMainMenu();
                 game.Game.GameSave.ClearData();
             }
@@ -215,8 +214,7 @@ namespace ShooterGame.Tests
             }
             finally
             {
-                SetPaid(false);
-                typeof(Retribution).GetProperty("WasTrialMode").SetValue(game.Game, true);
+                BackToTrial();
                 game.ToMainMenu();
                 game.Game.GameSave.ClearData();
             }

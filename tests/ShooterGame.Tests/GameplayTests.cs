@@ -207,14 +207,13 @@ namespace ShooterGame.Tests
                         game.WaitFor(() => GameSpawn.CurrentWave > wave, "the next boss wave");
                     }
                     else
-                        ShootUntilAKill();
+                        game.WaitFor(() => new HashSet<Type>(Array.ConvertAll(game.Game.SpawnedEntities.ToArray(), e => e == null ? typeof(Entity) : e.GetType())).Count >= 3, "enemies of several kinds");
                     LeaveSession();
                 }
             }
             finally
             {
-                SetPaid(false);
-                typeof(Retribution).GetProperty("WasTrialMode").SetValue(game.Game, true);
+                BackToTrial();
                 game.ToMainMenu();
                 game.Game.GameSave.ClearData();
             }
@@ -245,8 +244,7 @@ namespace ShooterGame.Tests
             }
             finally
             {
-                SetPaid(false);
-                typeof(Retribution).GetProperty("WasTrialMode").SetValue(game.Game, true);
+                BackToTrial();
                 if (game.Game.GameState == LocalGameState.INGAME)
                     LeaveSession();
                 game.ToMainMenu();

@@ -23,6 +23,15 @@ namespace ShooterGame.Tests
             typeof(Guide).GetField("isTrialMode", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, !paid);
         }
 
+        /// <summary>
+        /// Unpaid again, as the game was at its start.
+        /// </summary>
+        private void BackToTrial()
+        {
+            SetPaid(false);
+            typeof(Retribution).GetProperty("WasTrialMode").SetValue(game.Game, true);
+        }
+
         [Fact]
         public void SpawnPatternLanguageReadsItsStatements()
         {
@@ -66,8 +75,7 @@ namespace ShooterGame.Tests
             }
             finally
             {
-                SetPaid(false);
-                typeof(Retribution).GetProperty("WasTrialMode").SetValue(game.Game, true);
+                BackToTrial();
                 game.ToMainMenu();
             }
         }

@@ -156,10 +156,21 @@ namespace ShooterGame.Tests
         }
 
         /// <summary>
-        /// Back to the main menu from a front-end screen: Escape until it is on top.
+        /// Back to the main menu: out of the session, then Escape until it is on top.
         /// </summary>
         public GameScreen ToMainMenu()
         {
+            if (Game.GameState == LocalGameState.INGAME)
+            {
+                // Leave the session: Back on the pad, then confirm
+                Microsoft.Xna.Framework.Input.VirtualGamePad.SetButton(4, true);
+                WaitFrames(2);
+                Microsoft.Xna.Framework.Input.VirtualGamePad.SetButton(4, false);
+                WaitFrames(2);
+                WaitForScreen<MessageBoxScreen>();
+                Press(Enter);
+                WaitFor(() => Game.GameState == LocalGameState.FRONTEND, "the end of the session");
+            }
             for (var i = 0; i < 10; i++)
             {
                 var screens = Game.ScreenManager.GetScreens();
