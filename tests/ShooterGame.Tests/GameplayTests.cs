@@ -163,6 +163,7 @@ namespace ShooterGame.Tests
             game.Press('y');
             game.WaitFor(() => game.Top<MoviePlayerScreen>() == null, "the movie to be skipped");
 
+            Ship.Lives = 9;
             ShootUntilAKill();
             BombTheBoss();
             game.WaitFor(() => game.Game.GameState == LocalGameState.FRONTEND, "the map to be taken", 30);
@@ -237,6 +238,8 @@ namespace ShooterGame.Tests
                         game.Press(RunningGame.Down);
                     game.Press(RunningGame.Enter);
                     game.WaitFor(() => game.Game.GameState == LocalGameState.INGAME, "the session on " + map);
+                    // Lives to spare: this is about the bosses, not about surviving them
+                    Ship.Lives = 9;
                     BombTheBoss();
                     game.WaitFor(() => game.Game.GameState == LocalGameState.FRONTEND, map + " to be taken", 60);
                 }
