@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace ShooterGame.Tests
@@ -20,9 +21,7 @@ namespace ShooterGame.Tests
 
         private Entity Boss()
         {
-            foreach (var entity in game.Game.SpawnedEntities.ToArray())
-                if (entity != null && entity.IsBoss && !entity.DeleteEntity) return entity;
-            return null;
+            return game.OnGameThread(() => game.Game.SpawnedEntities.Find(entity => entity != null && entity.IsBoss && !entity.DeleteEntity));
         }
 
         /// <summary>
@@ -38,6 +37,44 @@ namespace ShooterGame.Tests
                 FileIO.Storage.Instance.QueueMainTask(() => target.ApplyDamage(Ship, 100000, BulletManager.WeaponType.BOMB));
                 game.WaitFrames(10);
             }
+        }
+
+        /// <summary>
+        /// Shoots the landed boss down at its weak point with the ship's own fire, fully upgraded and overclocked: again
+        /// and again the ship is placed in front of the weak point, facing it, and holds its aim up.
+        /// </summary>
+        private void ShootTheBoss()
+        {
+            AIBoss boss = null;
+            game.WaitFor(() => (boss = Boss() as AIBoss) != null && boss.OrbitalHeight <= 0, "the boss to land", 120);
+            Progress.upgrades.weaponRateOfFire = 2;
+            Progress.upgrades.overdriveOverclock = 4;
+            var clock = Stopwatch.StartNew();
+            while (Boss() != null && clock.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                FileIO.Storage.Instance.QueueMainTask(() =>
+                {
+                    Ship.Origin = FacingWeakPoint(boss, 400);
+                    Ship.Extend = 1000;
+                });
+                Send(RightShift, () => game.Hold(RunningGame.Up, 10));
+            }
+            Assert.Null(Boss());
+        }
+
+        /// <summary>
+        /// The origin on the planet at the given distance beyond the boss's weak point, whose up faces the weak point.
+        /// </summary>
+        private static Quaternion FacingWeakPoint(AIBoss boss, float distance)
+        {
+            var weakPoint = boss.WeakPointBounds.Center;
+            var outward = Vector3.Normalize(weakPoint + Vector3.Normalize(weakPoint - boss.LinearOrigin)*distance);
+            var up = Vector3.Normalize(weakPoint - outward*Vector3.Dot(weakPoint, outward));
+            var frame = Matrix.Identity;
+            frame.Right = Vector3.Cross(up, -outward);
+            frame.Up = up;
+            frame.Backward = -outward;
+            return Quaternion.CreateFromRotationMatrix(frame);
         }
 
         private void BeginSession(string modeTooltip, bool playsAtOnce = true)
@@ -103,6 +140,8 @@ namespace ShooterGame.Tests
                 var pause = game.WaitForScreen<MessageBoxScreen>();
                 Assert.Equal("PAUSED", RunningGame.Window(pause, "Title").Text);
                 var frozen = Ship.Origin;
+                game.Hold('d', 15);
+                Assert.Equal(frozen, Ship.Origin);
                 game.Press(RunningGame.Enter);
                 game.WaitFor(() => game.Top<MessageBoxScreen>() == null, "the game to resume");
 
@@ -124,9 +163,14 @@ namespace ShooterGame.Tests
                 game.WaitFor(() => Ship.Extend == 167, "the boost to be paid for");
                 game.Press(LeftShift);
                 Assert.False(Ship.ShieldActive);
+                game.WaitFor(() => Ship.CanDamage, "the boost and the glow after the respawn to end");
                 Ship.Extend = 1000;
+                var unshielded = ColourAtTheShip();
                 game.Press(LeftShift);
                 game.WaitFor(() => Ship.ShieldActive && Ship.Extend == 0, "the shield");
+                // The shield's glow adds yellow to the ship
+                var shielded = ColourAtTheShip();
+                Assert.True(shielded.Y > unshielded.Y + 0.02f && shielded.Y - shielded.Z > unshielded.Y - unshielded.Z, "no glow: " + unshielded + " then " + shielded);
 
                 // Overclocked fire burns energy as it shoots
                 Ship.Extend = 1000;
@@ -139,6 +183,24 @@ namespace ShooterGame.Tests
                     LeaveSession();
                 game.ToMainMenu();
             }
+        }
+
+        /// <summary>
+        /// The mean colour of the last drawn frame in the middle of the screen, where the camera keeps the ship.
+        /// </summary>
+        private Vector3 ColourAtTheShip()
+        {
+            var pixels = game.OnGameThread(() =>
+            {
+                var size = game.Game.GraphicsDevice.PresentationParameters;
+                var middle = new Color[16*16];
+                game.Game.GraphicsDevice.GetBackBufferData(new Rectangle(size.BackBufferWidth/2 - 8, size.BackBufferHeight/2 - 8, 16, 16), middle, 0, middle.Length);
+                return middle;
+            });
+            var sum = Vector3.Zero;
+            foreach (var pixel in pixels)
+                sum += pixel.ToVector3();
+            return sum/pixels.Length;
         }
 
         private void Send(int key, Action whileHeld)
@@ -165,7 +227,7 @@ namespace ShooterGame.Tests
 
             Ship.Lives = 9;
             ShootUntilAKill();
-            BombTheBoss();
+            ShootTheBoss();
             game.WaitFor(() => game.Game.GameState == LocalGameState.FRONTEND, "the map to be taken", 30);
             Assert.Equal(1, Progress.mapsUnlocked);
             var stages = game.WaitForScreen<StageSelectScreen>();

@@ -129,6 +129,22 @@ namespace ShooterGame.Tests
         }
 
         /// <summary>
+        /// What the work finds, done on the game's thread between two frames, where the game's lists hold still.
+        /// </summary>
+        public T OnGameThread<T>(Func<T> work)
+        {
+            var result = default(T);
+            var done = false;
+            FileIO.Storage.Instance.QueueMainTask(() =>
+            {
+                result = work();
+                done = true;
+            });
+            WaitFor(() => done, "the game's thread");
+            return result;
+        }
+
+        /// <summary>
         /// A protected field of one of the game's objects (the windows of a screen, its menu entries).
         /// </summary>
         public static T Field<T>(object owner, string name)

@@ -43,8 +43,8 @@ namespace ContentAssembly
         }
 
         /// <summary>
-        /// Draws a model's meshes with their own effects, or all with one effect, giving each effect the matrices and
-        /// those of the named values that it has.
+        /// Draws a model's meshes with their own effects, giving each the matrices and those of the named values that it
+        /// has, or all with one effect, which gets the matrices alone and keeps the values its caller set.
         /// </summary>
         internal static void Draw(GraphicsDevice device, Model model, Matrix[] bones, Matrix world, Matrix view, Matrix projection,
             Effect overrideEffect, Dictionary<string, object> values)
@@ -55,7 +55,7 @@ namespace ContentAssembly
                 foreach (var part in mesh.MeshParts)
                 {
                     var effect = overrideEffect ?? part.Effect;
-                    SetValues(effect, meshWorld, view, projection, values);
+                    SetValues(effect, meshWorld, view, projection, overrideEffect == null ? values : null);
 
                     device.SetVertexBuffer(part.VertexBuffer);
                     device.Indices = part.IndexBuffer;
@@ -76,6 +76,7 @@ namespace ContentAssembly
                 basic.World = world;
                 basic.View = view;
                 basic.Projection = projection;
+                if (values == null) return;
                 object value;
                 basic.Alpha = values.TryGetValue("Alpha", out value) ? MathHelper.Clamp((float) value, 0f, 1f) : 1f;
                 basic.EmissiveColor = values.TryGetValue("EmissiveColor", out value) ? (Vector3) value : Vector3.Zero;
@@ -85,6 +86,7 @@ namespace ContentAssembly
             Set(effect, "World", world);
             Set(effect, "View", view);
             Set(effect, "Projection", projection);
+            if (values == null) return;
             foreach (var pair in values)
             {
                 var parameter = effect.Parameters[pair.Key];

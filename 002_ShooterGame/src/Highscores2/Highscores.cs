@@ -1,6 +1,7 @@
 /*
- * Defines session kinds, a name-keyed marshalling interface and the delegate shapes for session,
- * gamer and packet events in the high-score network layer.
+ * Defines session kinds, a name-keyed marshalling interface and the delegate shape for packet
+ * events in the high-score network layer; those for session and gamer events stand beside the
+ * network stand-in, in stubs/Net.cs.
  */
 using System;
 using Microsoft.Xna.Framework;

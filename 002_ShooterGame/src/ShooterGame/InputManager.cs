@@ -278,10 +278,11 @@ namespace ShooterGame
         /// </summary>
         private static RumbleHelper[] rumblePads;
         /// <summary>
-        /// Fixed at four entries, indexed by (int)PlayerIndex. Before the first Update each entry
-        /// is a default state that reports disconnected with nothing pressed.
+        /// Fixed at eight entries, as MonoGame's PlayerIndex runs to Eight, indexed by (int)PlayerIndex.
+        /// Before the first Update each entry is a default state that reports disconnected with
+        /// nothing pressed.
         /// </summary>
-        private static GamePadState[] currentGamePadStates = new GamePadState[8]; // one per PlayerIndex, which goes to Eight in MonoGame
+        private static GamePadState[] currentGamePadStates = new GamePadState[8];
         private static GamePadState[] previousGamePadStates = new GamePadState[8];
 
         /// <summary>
