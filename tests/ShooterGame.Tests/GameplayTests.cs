@@ -111,8 +111,15 @@ namespace ShooterGame.Tests
 
         private void LeaveSession()
         {
-            PressPad(PadBack);
-            var box = game.WaitForScreen<MessageBoxScreen>();
+            // A save (after a trophy, say) shows its own box for a moment, over the game or over the one Back opens
+            MessageBoxScreen box = null;
+            for (var i = 0; i < 3 && (box == null || box is SavingGameScreen); i++)
+            {
+                game.WaitFor(() => game.Top<SavingGameScreen>() == null, "the save to end");
+                if (game.Top<MessageBoxScreen>() == null)
+                    PressPad(PadBack);
+                box = game.WaitForScreen<MessageBoxScreen>();
+            }
             Assert.Equal("RETURN TO MAIN MENU", RunningGame.Window(box, "Title").Text);
             game.Press(RunningGame.Enter);
             game.WaitFor(() => game.Game.GameState == LocalGameState.FRONTEND, "the end of the session");
