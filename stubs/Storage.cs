@@ -37,6 +37,12 @@ namespace Microsoft.Xna.Framework.Storage
             return new CompletedResult(device, callback, state);
         }
 
+        /// <summary>The same folder for every player: this machine has one device.</summary>
+        public static IAsyncResult BeginShowSelector(PlayerIndex player, AsyncCallback callback, object state)
+        {
+            return BeginShowSelector(callback, state);
+        }
+
         public static StorageDevice EndShowSelector(IAsyncResult result)
         {
             return (StorageDevice) ((CompletedResult) result).Result;

@@ -129,6 +129,12 @@ namespace RoQLib
                     texture = null;
                 }
 
+                if (stream != null)
+                {
+                    stream.Dispose();
+                    stream = null;
+                }
+
                 GC.SuppressFinalize(this);
             }
 
@@ -271,6 +277,7 @@ namespace RoQLib
 
             lock (loadLock)
             {
+                if (stream != null) stream.Dispose();
                 stream = s;
                 framenum = 0;
                 gettexframe = -1;
@@ -278,6 +285,7 @@ namespace RoQLib
                 video.LoadContent(stream);
 
                 // Create GPU texture
+                if (texture != null) texture.Dispose();
                 texture = new Texture2D(graphicDevice, video.Width, video.Height, false, SurfaceFormat.Color);
 
                 last_frame = new RoQFrame(video.Width, video.Height);

@@ -422,7 +422,7 @@ public class WindowDef
             float width = wnd._Font.MeasureString(input.Substring(i, 1)).X * wnd.Textscale;
             linewidth += width;
 
-            if (input[i] == '\n' || linewidth >= wnd.Rect.Width)
+            if (input[i] == '\n' || (linewidth >= wnd.Rect.Width && linewidth > width))
             {
                 if (input[i] != '\n')
                 {

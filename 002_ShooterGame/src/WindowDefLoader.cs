@@ -33,6 +33,8 @@ public static class WindowDefLoader
             }
 
             MemberInfo[] info = window.GetType().GetMember(itr.Name);
+            if (info.Length == 0)
+                continue;
             string value = itr.GetNodeText();
             switch (info[0].MemberType)
             {

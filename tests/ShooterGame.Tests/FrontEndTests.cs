@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection;
 using System.Threading;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.GamerServices;
@@ -144,6 +145,10 @@ namespace ShooterGame.Tests
             Assert.StartsWith("Trial editions do not have", RunningGame.Window(box, "message").Text);
             game.Press(RunningGame.Enter);
             game.ToMainMenu();
+
+            // Closed, the screen no longer hears of changes to the scores
+            var changed = typeof(Highscores2.HighScoreStorage).GetField("HighscoresChanged", BindingFlags.Instance | BindingFlags.NonPublic);
+            game.WaitFor(() => changed.GetValue(Highscores2.HighScoreStorage.Instance) == null, "the screen to let go of the scores");
         }
 
         [Fact]

@@ -1,11 +1,14 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using ContentAssembly;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using SpawnPattern;
+using Threading;
 using Xunit;
 
 namespace ShooterGame.Tests
@@ -111,6 +114,113 @@ namespace ShooterGame.Tests
             found = grid.QueryEntities(BoundingBox.CreateFromSphere(farSide.AbsBounds), 10);
             Assert.Equal(0, found.Data.Count);
             grid.FreeHashSet(found);
+        }
+
+        [Fact]
+        public void WorkersAreWaitedForEvenAfterAnIdleWake()
+        {
+            var running = JobQueue.Instance;
+            var queue = new JobQueue();
+            typeof(JobQueue).GetProperty("Instance").SetValue(null, running);
+            GC.SuppressFinalize(queue);
+            queue.Initialize();
+            try
+            {
+                // Woken with nothing to do, each worker is left signalled as ready
+                queue.TriggerWorkers();
+                Thread.Sleep(200);
+                var done = false;
+                queue.QueueAsyncTaskNoTrigger((ITask) Activator.CreateInstance(typeof(JobQueue).GetNestedType("DelegateTask", BindingFlags.NonPublic), new JobQueue.Task(() =>
+                {
+                    Thread.Sleep(300);
+                    done = true;
+                })));
+                queue.WaitForThreads();
+                Assert.True(done, "WaitForThreads returned before the task ended");
+            }
+            finally
+            {
+                queue.ShutDown();
+            }
+        }
+
+        [Fact]
+        public void TextWrapsEvenInAWindowNarrowerThanALetter()
+        {
+            game.WaitFor(() => game.Top<MainMenuScreen>() != null, "the main menu");
+            var window = new WindowDef { Rect = new Rectangle(0, 0, 1, 20), Text = "ab cd" };
+            var wrap = System.Threading.Tasks.Task.Run(() => window.LoadContent(false));
+            Assert.True(wrap.Wait(TimeSpan.FromSeconds(10)), "the wrap did not end");
+            Assert.Equal("abcd", window.Text.Replace("\n", "").Replace(" ", ""));
+            Assert.Contains("a\nb", window.Text);
+        }
+
+        [Fact]
+        public void HitsBombsAndCombosKeepTheirRules()
+        {
+            game.WaitFor(() => game.Top<MainMenuScreen>() != null, "the main menu");
+            var failure = game.OnGameThread(() => Record.Exception(() =>
+            {
+                // The snake is hit on the first segment of its tail, beyond its head
+                var snake = (AISnake) SpawnPatternEvent.AllocEntity(typeof(AISnake));
+                snake.Spawn(Quaternion.Identity);
+                var head = (BoundingSphere) typeof(AISnake).GetProperty("HeadBounds", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(snake);
+                var tail = (Array) typeof(AISnake).GetField("tail", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(snake);
+                for (var i = 0; i < tail.Length; i++)
+                {
+                    var node = tail.GetValue(i);
+                    node.GetType().GetField("absbounds").SetValue(node, new BoundingSphere(head.Center + Vector3.UnitX*(head.Radius + 50)*(i + 1), 10));
+                    tail.SetValue(node, i);
+                }
+                snake.UpdateBounds();
+                Assert.Same(snake, snake.Intersects(head.Center + Vector3.UnitX*(head.Radius + 50), 1));
+                SpawnPatternEvent.FreeEntity(snake);
+
+                // The boss's hit surface is read from its mesh: on the placeholder's box, a sphere of one size through the corners
+                // of each triangle
+                var keeper = (AIGateKeeper) SpawnPatternEvent.AllocEntity(typeof(AIGateKeeper));
+                var model = keeper.Model.GetGraphicsModel();
+                var spheres = Collision.SphereCollection.CreateFromModelMesh(model, model.Meshes.First(mesh => mesh.Name == "hit_surface"));
+                Assert.All(spheres, sphere => Assert.Equal(spheres[spheres.Count - 1].Radius, sphere.Radius, 0.01f));
+                SpawnPatternEvent.FreeEntity(keeper);
+
+                // The shadow takes a blow that no one dealt on its shield
+                var shadow = (AIShadow) SpawnPatternEvent.AllocEntity(typeof(AIShadow));
+                var health = shadow.Health;
+                shadow.ApplyDamage(null, 1, BulletManager.WeaponType.PLASMAGUN);
+                Assert.Equal(health, shadow.Health);
+                SpawnPatternEvent.FreeEntity(shadow);
+
+                // A super bomb clears the enemies' shots and leaves the player's
+                var origin = Quaternion.CreateFromAxisAngle(Vector3.Right, 0.3f);
+                var enemyShot = BulletManager.AllocBullet();
+                var playerShot = BulletManager.AllocBullet();
+                foreach (var shot in new[] { enemyShot, playerShot })
+                {
+                    shot.Spawn(origin);
+                    shot.UpdateBounds();
+                }
+                enemyShot.Team = EntityTeam.TEAM_ENEMY;
+                playerShot.Team = EntityTeam.TEAM_PLAYER;
+                var bomb = (SuperBomb) SpawnPatternEvent.AllocEntity(typeof(SuperBomb));
+                bomb.InitializeBomb(null, origin);
+                bomb.Think(0.016f);
+                Assert.True(enemyShot.DeleteEntity, "the enemy's shot survived the bomb");
+                Assert.False(playerShot.DeleteEntity, "the player's shot went with the bomb");
+                enemyShot.DeleteEntity = playerShot.DeleteEntity = bomb.DeleteEntity = true;
+
+                // A chain of contact kills pays its total times a tenth of its length
+                var ship = game.Game.LocalPlayer;
+                var save = game.Game.GameSave.GameData;
+                int experience = save.experience, credits = save.credits, score = ship.Highscore;
+                typeof(Player).GetField("comboChainTotal", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ship, 100);
+                typeof(Player).GetField("comboChainCount", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ship, 5);
+                typeof(Player).GetMethod("FlushComboChain", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ship, null);
+                Assert.Equal(score + ship.CalculateXPWithBonus(50), ship.Highscore);
+                save.experience = experience;
+                save.credits = credits;
+            }));
+            Assert.Null(failure);
         }
 
         [Fact]

@@ -48,7 +48,23 @@ namespace ShooterGame.Tests
             Assert.Equal(new[] { typeof(PlaySound) }, pushed.ConvertAll(e => e.GetType()));
             pushed.Clear();
             Script("<Conditional><Test>SpawnEntities &lt; 4</Test><true><Wait>1</Wait></true></Conditional>")[0].Think(0f);
+            Assert.Equal(new[] { typeof(Wait) }, pushed.ConvertAll(e => e.GetType()));
+            pushed.Clear();
+            Script("<Conditional><Test>SpawnEntities ~ 4</Test><true><Wait>1</Wait></true></Conditional>")[0].Think(0f);
             Assert.Empty(pushed);
+
+            // Pattern: it stays while its delay runs between spawns, and goes at once when it names nothing to spawn
+            var results = game.OnGameThread(() =>
+            {
+                var pattern = new Pattern("spawn=AIWeaver; count=2; delaytime=1", 0);
+                pattern.Enter();
+                var empty = new Pattern("count=2", 0);
+                empty.Enter();
+                var thought = new[] { pattern.Think(0f), empty.Think(0f) };
+                game.Game.SpawnedEntities.Clear();
+                return thought;
+            });
+            Assert.Equal(new[] { GameScriptEvent.Result.BREAK, GameScriptEvent.Result.POP_CONTINUE }, results);
 
             // Repeat: its events Count times over, or for ever when Count is negative
             var repeat = Script("<Repeat><Difficulty>0</Difficulty><Count>3</Count><Wait>1</Wait></Repeat>")[0];

@@ -87,6 +87,29 @@ namespace ShooterGame.Tests
             WaitFor(() => table.IsLoaded);
             Assert.Equal(900, table.QueryHighscores(null, "Arcade", null, null, false, 1, null)[0].Score);
             Assert.Equal(20, table.QueryHighscores("Cid", null, null, null, false, 40, null).Length);
+
+            // A table of another version fails to load and holds nothing; one cut short fails too
+            var file = Path.Combine(game.SaveFolder, "HighScores.hscore");
+            var saved = File.ReadAllBytes(file);
+            try
+            {
+                var older = (byte[]) saved.Clone();
+                older[0] = 1;
+                File.WriteAllBytes(file, older);
+                table.LoadScores();
+                WaitFor(() => !table.IsRunning);
+                Assert.True(table.LoadFailed);
+                Assert.Empty(table.QueryHighscores(null, null, null, null, null, 40, null));
+
+                File.WriteAllBytes(file, saved[..(saved.Length/2)]);
+                table.LoadScores();
+                WaitFor(() => !table.IsRunning);
+                Assert.True(table.LoadFailed);
+            }
+            finally
+            {
+                File.WriteAllBytes(file, saved);
+            }
             table.ClearData();
         }
     }

@@ -57,7 +57,7 @@ namespace Collision
             {
                 int vertexCount = mesh_part.VertexBuffer.VertexCount;
                 VertexPositionTexture[] vertexBuffer = new VertexPositionTexture[vertexCount];
-                mesh_part.VertexBuffer.GetData<VertexPositionTexture>(vertexBuffer);
+                mesh_part.VertexBuffer.GetData<VertexPositionTexture>(0, vertexBuffer, 0, vertexCount, mesh_part.VertexBuffer.VertexDeclaration.VertexStride);
 
                 // Transform vertex buffer
                 for (int j = 0; j < vertexCount; j++)

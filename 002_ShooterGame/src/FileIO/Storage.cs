@@ -174,7 +174,10 @@ namespace FileIO
 					else
 					{
 						failingAction = target;
-						tasks.Insert(0, target);
+						lock (tasks)
+						{
+							tasks.Insert(0, target);
+						}
 					}
                 }
             }
@@ -191,8 +194,8 @@ namespace FileIO
             {
                 IAsyncResult result = Instance.Device.BeginOpenContainer(CONTAINER_NAME, null, null);
                 result.AsyncWaitHandle.WaitOne();
-                StorageContainer container = Instance.Device.EndOpenContainer(result);
                 result.AsyncWaitHandle.Close();
+                StorageContainer container = Instance.Device.EndOpenContainer(result);
                 return container;
             }
             catch (Exception e)
@@ -315,7 +318,7 @@ namespace FileIO
 
             if ((asyncResult == null) && (deviceState == DeviceState.STORAGE_SELECT))
             {
-                asyncResult = StorageDevice.BeginShowSelector(null, null);
+                asyncResult = StorageDevice.BeginShowSelector(controller, null, null);
             }
 
             if (asyncResult != null && asyncResult.IsCompleted)

@@ -453,7 +453,7 @@ namespace GameScript
                 }
             }
 
-            if (nextupdate < 0.0f)
+            if (nextupdate > 0.0f)
             {
                 return Result.BREAK;
             }

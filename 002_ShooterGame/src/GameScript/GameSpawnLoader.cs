@@ -47,6 +47,10 @@ namespace GameScript
 			case ">":
 				cond = GameSpawn.ScriptVars [statement [0]] > XmlString.StringToFloat (statement [2]);
 					break;
+			case "LESS":
+			case "<":
+				cond = GameSpawn.ScriptVars [statement [0]] < XmlString.StringToFloat (statement [2]);
+				break;
 			default:
 					return Result.POP_CONTINUE;
 			}

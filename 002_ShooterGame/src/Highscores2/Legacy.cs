@@ -102,17 +102,28 @@ namespace Highscores2
             {
                 string gameName = game.GetType().Name;
                 Stream stream = container.CreateFile(STORAGE_FILENAME);
-                BinaryWriter writer = new BinaryWriter(stream);
-                writer.Write(HIGHSCORE_VERSION);
-                writer.Write(gameName);
-                writer.Write(highscores.Count);
-                WriteMarshal m = new WriteMarshal(writer);
-                foreach (var hs in highscores)
+                try
                 {
-                    hs.MarshalThrough(m);
+                    BinaryWriter writer = new BinaryWriter(stream);
+                    writer.Write(HIGHSCORE_VERSION);
+                    writer.Write(gameName);
+                    lock (highscores)
+                    {
+                        writer.Write(highscores.Count);
+                        WriteMarshal m = new WriteMarshal(writer);
+                        foreach (var hs in highscores)
+                        {
+                            hs.MarshalThrough(m);
+                        }
+                    }
+                    stream.Close();
+                    saveState = StorageState.PROCESSED;
                 }
-                stream.Close();
-                saveState = StorageState.PROCESSED;
+                catch (Exception)
+                {
+                    stream.Close();
+                    saveState = StorageState.FAILED;
+                }
             }
             else
             {
@@ -142,7 +153,7 @@ namespace Highscores2
                             if (version != HIGHSCORE_VERSION) loadState = StorageState.FAILED;
                             string storedGameName = reader.ReadString();
                             if (storedGameName != gameName) loadState = StorageState.FAILED;
-                            int count = reader.ReadInt32();
+                            int count = loadState == StorageState.FAILED ? 0 : reader.ReadInt32();
                             ReadMarshal m = new ReadMarshal(reader);
                             for (int n = 0; n != count; ++n)
                             {
@@ -153,6 +164,10 @@ namespace Highscores2
                             }
                         }
                     }
+                    catch (Exception)
+                    {
+                        loadState = StorageState.FAILED;
+                    }
                     finally
                     {
                         var t = new FileIO.Storage.Task(() =>
@@ -162,7 +177,7 @@ namespace Highscores2
                         FileIO.Storage.Instance.QueueMainTask(t);
                     }
                     stream.Close();
-                    loadState = StorageState.PROCESSED;
+                    if (loadState != StorageState.FAILED) loadState = StorageState.PROCESSED;
                 }
             }
             else

@@ -31,6 +31,8 @@ namespace Highscores2
         /// </summary>
         public static void AdjustRate(double mul)
         {
+            baseTicks = NowTicks;
+            timer.Restart();
             tickScale *= mul;
         }
 

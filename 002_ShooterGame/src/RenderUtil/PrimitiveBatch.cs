@@ -110,8 +110,12 @@ namespace RenderUtil
             
 			// setup the vertex processing
 			activeEffect.Parameters["Texture"].SetValue(texture);
-			(activeEffect as BasicEffect).View = ViewMatrix;
-			(activeEffect as BasicEffect).Projection = ProjectionMatrix;
+			if (activeEffect is BasicEffect)
+			{
+				(activeEffect as BasicEffect).TextureEnabled = texture != null;
+				(activeEffect as BasicEffect).View = ViewMatrix;
+				(activeEffect as BasicEffect).Projection = ProjectionMatrix;
+			}
 			activeEffect.CurrentTechnique.Passes[0].Apply();
 			
 			hasBegun = true;

@@ -171,7 +171,8 @@ namespace ShooterGame
                 Orientation = GameUtil.GetLocalOrientation(Vector3.Transform(-Vector3.UnitZ, Velocity));
             }
             Model.SetEffectParameter("Time", spawnTime + timeElapsed);
-            beamModel.SetEffectParameter("Time", spawnTime + timeElapsed);
+            if (beamModel != null)
+                beamModel.SetEffectParameter("Time", spawnTime + timeElapsed);
 
             if (CanUpdatePhysics)
             {
@@ -373,7 +374,7 @@ namespace ShooterGame
         {
             base.Draw(instancedModelBatch);
 
-            if (CurrentAIState == AIState.ShootingBeamAttack)
+            if (CurrentAIState == AIState.ShootingBeamAttack && beamModel != null)
             {
                 Quaternion q = new Quaternion(0.0f, 0.0f, 0.70710677f, 0.70710677f);
                 Matrix scale = Matrix.CreateScale(2500.0f) * Matrix.CreateFromQuaternion(Origin * Orientation * q);

@@ -59,8 +59,9 @@ namespace ShooterGame
         {
             List<AIBossCore> cluster = clusters[(int)CurrentStage];
 
-            Bounds = cluster[0].Model.GetModelBounds();
-            for (int i = 1; i < cluster.Count; i++)
+            int first = Math.Max(cluster.FindIndex(c => !c.DeleteEntity), 0);
+            Bounds = cluster[first].Model.GetModelBounds();
+            for (int i = first + 1; i < cluster.Count; i++)
             {
                 if (!cluster[i].DeleteEntity)
                 {

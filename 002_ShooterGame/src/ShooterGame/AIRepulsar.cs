@@ -252,7 +252,7 @@ namespace ShooterGame
             foreach(var node in this.trailEmitter)
             {
                 var sphere  = node.reference.GetBoundingSphere();
-                var position    = sphere.Center + republishMatrix.Translation;
+                var position    = Vector3.Transform(sphere.Center, republishMatrix);
                 node.emitter.Update(frametime, position, republishMatrix);            
             }
 

@@ -27,7 +27,7 @@ namespace ShooterGame
 
         public override void ApplyDamage(Entity attacker, int ammount, BulletManager.WeaponType type)
         {
-            if (WeakPointBounds.Intersects(attacker.AbsBounds) || type >= BulletManager.WeaponType.CONTACT)
+            if ((attacker != null && WeakPointBounds.Intersects(attacker.AbsBounds)) || type >= BulletManager.WeaponType.CONTACT)
             {
                 base.ApplyDamage(attacker, ammount, type);
                 TeleportWhenHPReached -= ammount;

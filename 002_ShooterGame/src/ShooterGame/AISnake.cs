@@ -93,7 +93,7 @@ namespace ShooterGame
 					return this;
 				}
 				// Check body
-				for (int i = tail.Length - 1; i > 0; i--)
+				for (int i = tail.Length - 1; i >= 0; i--)
 				{
 					if (GameUtil.Intersects(tail[i].absbounds, Center, Radius))
 					{
@@ -125,7 +125,7 @@ namespace ShooterGame
 		public override void AddAvoidanceVector(Vector3 entity, float avoidanceRadius, ref Vector3 result)
 		{
 			GameUtil.AddAvoidanceVector(entity, avoidanceRadius, this.LinearOrigin, this.Bounds.Radius, ref result);
-			for (int i = tail.Length - 1; i > 0; i--)
+			for (int i = tail.Length - 1; i >= 0; i--)
 			{
 				GameUtil.AddAvoidanceVector(entity, avoidanceRadius, tail[i].transform.Translation, tail[i].absbounds.Radius, ref result);
 			}

@@ -178,9 +178,10 @@ namespace ShooterGame
 
         public void UpdateLocalBounds()
         {
-            BoundingBox bBounds = cluster[0].Model.GetBoundingBox();
+            int first = Math.Max(cluster.FindIndex(a => !a.DeleteEntity), 0);
+            BoundingBox bBounds = cluster[first].Model.GetBoundingBox();
 
-            for (int i = 1; i < cluster.Count; i++)
+            for (int i = first + 1; i < cluster.Count; i++)
             {
                 if (cluster[i].DeleteEntity == false)
                 {

@@ -566,6 +566,7 @@ namespace ShooterGame
 					{
 						if (instances[i].State == SoundState.Stopped)
 						{
+							instances[i].Dispose();
 							instances.RemoveAt(i);
 						}
 						else if (!isMenu && isPaused == true && instances[i].State == SoundState.Playing)

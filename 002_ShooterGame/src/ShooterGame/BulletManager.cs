@@ -90,7 +90,7 @@ namespace ShooterGame
                         {
                             if (localPlayer.Intersects(AbsBounds.Center, AbsBounds.Radius * 4) != null)
                             {
-                                Program.game.GameSave.GameData.bulletsDodged++;
+                                System.Threading.Interlocked.Increment(ref Program.game.GameSave.GameData.bulletsDodged);
                                 lastHitTime = 0.4f;
                                 GrazedPlayer = true;
                             }

@@ -215,7 +215,7 @@ namespace ShooterGame
                     gamedata.experience = gamedata.experience % xpNeeded;
 
                     // make sure experience is at least zeroed out once the max level is reached
-                    if (PlayerLevel == SaveGameData.PerkLimits.TOTALPERKS)
+                    if (PlayerLevel >= SaveGameData.PerkLimits.TOTALPERKS)
                         gamedata.experience = 0;
 
                     return true;
@@ -283,11 +283,13 @@ namespace ShooterGame
                         container.DeleteFile(this.filename);
 
                     // Create the file.
-                    Stream stream = container.CreateFile(this.filename);
-                    BinaryWriter writer = new BinaryWriter(stream);
-                    writer.Write(savedata);
-                    writer.Close();
-                    stream.Close();
+                    using (Stream stream = container.CreateFile(this.filename))
+                    {
+                        BinaryWriter writer = new BinaryWriter(stream);
+                        writer.Write(savedata);
+                        writer.Close();
+                        stream.Close();
+                    }
 
                     this.saveState = StorageState.PROCESSED;
                     FileIO.Storage.Instance.QueueMainTask(new FileIO.Storage.Task(() =>
@@ -321,13 +323,16 @@ namespace ShooterGame
                 try
                 {
                     // Read the data from the file.
-                    Stream stream = container.OpenFile(this.filename, FileMode.Open);
-                    BinaryReader reader = new BinaryReader(stream);
-                    string savedata = reader.ReadString();
+                    string savedata;
+                    using (Stream stream = container.OpenFile(this.filename, FileMode.Open))
+                    {
+                        BinaryReader reader = new BinaryReader(stream);
+                        savedata = reader.ReadString();
 
-                    savedata = XmlString.DecryptXML(savedata);
+                        savedata = XmlString.DecryptXML(savedata);
 
-                    stream.Close();
+                        stream.Close();
+                    }
 
                     // Load settings...
                     XmlSerializer serializer = new XmlSerializer(typeof(SaveGameData));

@@ -164,7 +164,7 @@ namespace ShooterGame
             else
             {
                 win.GetWindowByName("Count").Visible = false;
-                for (i = 0; i < nItems - 1; ++i)
+                for (i = 0; i < nItems; ++i)
                     win.GetWindowByName("Item" + i).Visible = true;
             }
 

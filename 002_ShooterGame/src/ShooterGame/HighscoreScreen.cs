@@ -66,6 +66,7 @@ namespace ShooterGame
         {
             base.UnloadContent();
 
+            HighScoreStorage.Instance.HighscoresChanged -= HighScoresChanged;
             ThreadSafeContentManager.ProceduralTextures.Remove(QRCODE_TEXNAME);
         }
 

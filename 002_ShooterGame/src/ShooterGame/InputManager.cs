@@ -136,12 +136,14 @@ namespace ShooterGame
             "Back",
             "Marketplace",
             "Exit Game",
+            "Combo Box - Previous",
+            "Combo Box - Next",
             "Move Cursor - Up",
             "Move Cursor - Down"
             };
 
         /// <summary>
-        /// Only integer values 0 to 9 fall inside actionNames. Any action at index 10 or later, or
+        /// Only integer values 0 to 11 fall inside actionNames. Any action at index 12 or later, or
         /// a negative value cast to Action, throws ArgumentException.
         /// </summary>
         public static string GetActionName(Action action)

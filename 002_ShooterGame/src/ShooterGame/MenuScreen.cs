@@ -352,7 +352,7 @@ namespace ShooterGame
         /// </summary>
         protected virtual void SetFocus(int entryIndex)
         {
-            for (int j = 0; j < menuEntries.Count; j++)
+            for (int j = 0; j < menuEntries.Count && entryIndex >= 0; j++)
             {
                 int tmp = (j + entryIndex) % menuEntries.Count;
 

@@ -812,11 +812,11 @@ namespace ShooterGame
 
 			if (combo > 0)
 			{
-				string text = "+" + CalculateXPWithBonus(comboChainTotal).ToString() + "xp";
+				string text = "+" + CalculateXPWithBonus(combo).ToString() + "xp";
 
 				RenderManager.AddWorldText(text, Color.Honeydew, LinearOrigin, 0f, PM_BULLETSPEED, 0.5f, 0);
 
-				AddRawExperience(comboChainTotal);
+				AddRawExperience(combo);
 			}
 
 			comboChainTotal = 0;

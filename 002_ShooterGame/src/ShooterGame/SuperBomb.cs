@@ -120,7 +120,7 @@ namespace ShooterGame
             }
             foreach(var bullet in BulletManager.SpawnedBullets)
             {
-                if (bullet.Team == EntityTeam.TEAM_ENEMY)
+                if (bullet.Team != EntityTeam.TEAM_ENEMY)
                     continue;
 
                 var intersects = computedPlane.Intersects(bullet.AbsBounds);

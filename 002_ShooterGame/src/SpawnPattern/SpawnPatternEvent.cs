@@ -192,7 +192,7 @@ namespace SpawnPattern
 						}
 						else if (XmlString.IStringCompare(tokens[0], "delaytime") == 0)
 						{
-							if (XmlString.IStringCompare(tokens[1], "Random") == 0 && result.spawn != null)
+							if (XmlString.IStringCompare(tokens[1], "Random") == 0)
 							{
 								float minDelay = XmlString.StringToFloat(tokens[2]);
 								float maxDelay = XmlString.StringToFloat(tokens[3]);

@@ -96,6 +96,7 @@ namespace Threading
                 workers[i].todo.Set(); //causes the thread to terminate
                 workers[i].thread.Join();
                 workers[i].todo.Close();
+                workers[i].ready.Close();
                 workers[i].thread = null; //clean up
                 workers[i].todo = null;
             }
@@ -219,6 +220,10 @@ namespace Threading
         {
             if (Guide.IsVisible || threadTasks.Count <= 0) return;
 
+            foreach (WorkerThread thread in workers)
+            {
+                thread.ready.Reset();
+            }
             TriggerWorkers();
             foreach (WorkerThread thread in workers)
             {
