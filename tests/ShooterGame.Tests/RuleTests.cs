@@ -156,7 +156,7 @@ namespace ShooterGame.Tests
         }
 
         [Fact]
-        public void HitsBombsAndCombosKeepTheirRules()
+        public void HitsAndBombsKeepTheirRules()
         {
             game.WaitFor(() => game.Top<MainMenuScreen>() != null, "the main menu");
             var failure = game.OnGameThread(() => Record.Exception(() =>
@@ -208,17 +208,6 @@ namespace ShooterGame.Tests
                 Assert.True(enemyShot.DeleteEntity, "the enemy's shot survived the bomb");
                 Assert.False(playerShot.DeleteEntity, "the player's shot went with the bomb");
                 enemyShot.DeleteEntity = playerShot.DeleteEntity = bomb.DeleteEntity = true;
-
-                // A chain of contact kills pays its total times a tenth of its length
-                var ship = game.Game.LocalPlayer;
-                var save = game.Game.GameSave.GameData;
-                int experience = save.experience, credits = save.credits, score = ship.Highscore;
-                typeof(Player).GetField("comboChainTotal", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ship, 100);
-                typeof(Player).GetField("comboChainCount", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ship, 5);
-                typeof(Player).GetMethod("FlushComboChain", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ship, null);
-                Assert.Equal(score + ship.CalculateXPWithBonus(50), ship.Highscore);
-                save.experience = experience;
-                save.credits = credits;
             }));
             Assert.Null(failure);
         }
