@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
+using ContentAssembly;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.GamerServices;
 using Xunit;
@@ -149,6 +151,30 @@ namespace ShooterGame.Tests
             // Closed, the screen no longer hears of changes to the scores
             var changed = typeof(Highscores2.HighScoreStorage).GetField("HighscoresChanged", BindingFlags.Instance | BindingFlags.NonPublic);
             game.WaitFor(() => changed.GetValue(Highscores2.HighScoreStorage.Instance) == null, "the screen to let go of the scores");
+        }
+
+        [Fact]
+        public void BuyersShareTheirScoreAsACode()
+        {
+            var menu = game.ToMainMenu();
+            SetPaid(true);
+            try
+            {
+                game.Choose(menu, "See the best scores of every mode.");
+                game.WaitForScreen<HighscoreScreen>();
+                game.Press('x');
+                var share = game.WaitForScreen<QRCodeScreen>();
+                var first = ThreadSafeContentManager.ProceduralTextures["$qrcode"];
+                PressPad(RightShoulder);
+                game.WaitFor(() => ThreadSafeContentManager.ProceduralTextures["$qrcode"] != first, "the other score's code");
+                game.WaitFor(() => RunningGame.Field<Texture2D>(RunningGame.Window(share, "QRCode"), "_Background") == ThreadSafeContentManager.ProceduralTextures["$qrcode"],
+                    "the other score's code on screen");
+            }
+            finally
+            {
+                BackToTrial();
+                game.ToMainMenu();
+            }
         }
 
         [Fact]

@@ -145,6 +145,8 @@ namespace ShooterGame
 
 
 
+            if (ThreadSafeContentManager.ProceduralTextures[QRCODE_TEXNAME] != null)
+                ThreadSafeContentManager.ProceduralTextures[QRCODE_TEXNAME].Dispose();
             ThreadSafeContentManager.ProceduralTextures[QRCODE_TEXNAME] = texture;
         }
 
@@ -162,6 +164,8 @@ namespace ShooterGame
         public override void UnloadContent()
         {
             base.UnloadContent();
+            if (ThreadSafeContentManager.ProceduralTextures[QRCODE_TEXNAME] != null)
+                ThreadSafeContentManager.ProceduralTextures[QRCODE_TEXNAME].Dispose();
             ThreadSafeContentManager.ProceduralTextures.Remove(QRCODE_TEXNAME);
         }
 
