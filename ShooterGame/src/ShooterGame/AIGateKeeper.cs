@@ -24,9 +24,9 @@ namespace ShooterGame
 
         public override void ApplyDamage(Entity attacker, int ammount, BulletManager.WeaponType type)
         {
-            // Weapon types whose enum value is 4 or more count as heavy and hurt from any angle;
+            // Weapon types from CONTACT on count as heavy and hurt from any angle;
             // other hits count only if the attacker's bounds touch WeakPointBounds.
-            if ((attacker != null && WeakPointBounds.Intersects(attacker.AbsBounds)) || (int)type >= 4)
+            if ((attacker != null && WeakPointBounds.Intersects(attacker.AbsBounds)) || type >= BulletManager.WeaponType.CONTACT)
             {
                 base.ApplyDamage(attacker, ammount, type);
             }

@@ -128,7 +128,7 @@ namespace ShooterGame
             AudioManager.StopCue("Laser_End");
 
             /* Weapon pieces have their own bullet impact effects */
-            if ((int)type < 3)
+            if (type < BulletManager.WeaponType.MAX_WEAPON_TYPES)
             {
                 AddMechExplosionEffect(AbsBounds.Center, Transform, type);
                 SpawnKillPoints(attacker, Origin, 100, type, Player.PointType.TYPE_ENEMY_HUNTER);
@@ -272,7 +272,7 @@ namespace ShooterGame
                 Others are from melee/ship to ship collision.
             */
             Entity hit = Intersects(attacker.AbsBounds.Center, attacker.AbsBounds.Radius);
-            if ((int)type <= 4 && hit == (Entity)this)
+            if (type <= BulletManager.WeaponType.CONTACT && hit == (Entity)this)
             {
                 AddImpactEffect((attacker != null ? attacker.AbsBounds.Center : LinearOrigin), Transform);
 
@@ -809,7 +809,7 @@ namespace ShooterGame
             }
             foreach (Entity bullet in BulletManager.SpawnedBullets)
             {
-                if ((int)bullet.Team != 0 && InLineOfFire(bullet, faceplane, hitplane, ref expanded))
+                if (bullet.Team != EntityTeam.TEAM_PLAYER && InLineOfFire(bullet, faceplane, hitplane, ref expanded))
                 {
                     bullet.DeleteEntity = true;
                 }

@@ -62,7 +62,7 @@ namespace ShooterGame
             int vortexLevel = Program.game.GameSave.GameData.upgrades.augmentVortex;
             // Each upgrade level adds 2/3: level 0 gives 0, level 3 gives 2. Lerp does not clamp,
             // so a level of 6 would give 4.
-            float amount = vortexLevel / 3.0f;
+            float amount = vortexLevel / (float)GameStorage.SaveGameData.PerkLimits.VORTEX;
             return MathHelper.Lerp(0, 2.0f, amount);
         }
 

@@ -70,7 +70,7 @@ namespace ShooterGame
                     return;
 
                 Entity entity;
-                Quaternion tOrientation = Quaternion.Lerp(Quaternion.Identity, Spinrate, frametime / 0.016666668f);
+                Quaternion tOrientation = Quaternion.Lerp(Quaternion.Identity, Spinrate, frametime / GameUtil.FRAMETIME);
                 Orientation = Quaternion.Multiply(Orientation, tOrientation);
                 base.UpdatePhysics(frametime);// update bounds
 

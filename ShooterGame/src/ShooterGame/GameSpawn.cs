@@ -53,10 +53,10 @@ namespace ShooterGame
 
             CommonEnemyTypes = new Dictionary<Type, int>(AllEnemyTypes);
 
-            AllEnemyTypes[typeof(ShooterGame.AIGateKeeper)] = 2;  
-            AllEnemyTypes[typeof(ShooterGame.AIShadow)] = 2; 
-            AllEnemyTypes[typeof(ShooterGame.AIHeavyWeapon)] = 2;
-            AllEnemyTypes[typeof(ShooterGame.AIOrbitalCommand)] = 2;
+            AllEnemyTypes[typeof(ShooterGame.AIGateKeeper)] = MAX_BOSSES;  
+            AllEnemyTypes[typeof(ShooterGame.AIShadow)] = MAX_BOSSES; 
+            AllEnemyTypes[typeof(ShooterGame.AIHeavyWeapon)] = MAX_BOSSES;
+            AllEnemyTypes[typeof(ShooterGame.AIOrbitalCommand)] = MAX_BOSSES;
 
             BossEnemyTypes = new Dictionary<Type, int>(AllEnemyTypes);  
 

@@ -244,7 +244,7 @@ namespace ShooterGame
             bool showSecretButton;
 
             // Do we have secret awards to show or hide?
-            showSecretButton = Program.game.GameSave.GameData.mapsUnlocked >= 4;
+            showSecretButton = Program.game.GameSave.GameData.mapsUnlocked >= GameStorage.SaveGameData.NUM_MAPS;
 
             ShowWindow("Credits", showSecretButton);
 

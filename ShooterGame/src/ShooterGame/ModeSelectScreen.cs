@@ -53,7 +53,7 @@ namespace ShooterGame
             methodMap.Add("onBossRush", BossRushModeMenuEntrySelected);
             BuildFromTemplate("GUI/ModeSelect", methodMap);
 
-            bool enableExtremes = Program.game.GameSave.GameData.mapsUnlocked >= 4;
+            bool enableExtremes = Program.game.GameSave.GameData.mapsUnlocked >= GameStorage.SaveGameData.NUM_MAPS;
             
             EnableMenuEntry("ChaosMode", enableExtremes);
             EnableMenuEntry("BossRush", enableExtremes);

@@ -182,10 +182,10 @@ namespace ShooterGame
 			float cappedBarrelScale = (float)Math.Sqrt((float)(usercmd.forwardaim * usercmd.forwardaim + usercmd.rightaim * usercmd.rightaim)) / (float)127;
 			cappedBarrelScale = 1f - cappedBarrelScale;
 			int overclockCost = OverClockExtendCost;
-			float fireRate = perks.weaponRateOfFire / 2f;
+			float fireRate = perks.weaponRateOfFire / (float)GameStorage.SaveGameData.PerkLimits.RATEOFFIRE;
 			weaponFireTime = MathHelper.Lerp(.2f, 0.05f, fireRate);
 			
-			if (overclockCost > Extend || !usercmd.ActionPressed(16))
+			if (overclockCost > Extend || !usercmd.ActionPressed(InputManager.BUTTON_OVERCLOCK))
 			{
 				overclockCost = 0;
 				AudioManager.PlayCue("PlayerBullet");
@@ -432,9 +432,9 @@ namespace ShooterGame
 				FireWeapon();
 			}
 
-			bool usedBomb = (usercmd.ActionPressed(2) && !prevcmd.ActionPressed(2));
-			bool usedBoost = (usercmd.ActionPressed(4) && !prevcmd.ActionPressed(4));
-			bool usedShield = (usercmd.ActionPressed(8) && !prevcmd.ActionPressed(8));
+			bool usedBomb = (usercmd.ActionPressed(InputManager.BUTTON_BOMB) && !prevcmd.ActionPressed(InputManager.BUTTON_BOMB));
+			bool usedBoost = (usercmd.ActionPressed(InputManager.BUTTON_BOOST) && !prevcmd.ActionPressed(InputManager.BUTTON_BOOST));
+			bool usedShield = (usercmd.ActionPressed(InputManager.BUTTON_SHIELD) && !prevcmd.ActionPressed(InputManager.BUTTON_SHIELD));
 
 			if(usedShield)
 			{
@@ -448,7 +448,7 @@ namespace ShooterGame
 
 					Extend -= shieldCost;
 					GameStorage.SaveGameData.Perks perks = Program.game.GameSave.GameData.upgrades;
-					float adjustedPerk = (perks.overdriveShield) / 4f;
+					float adjustedPerk = (perks.overdriveShield) / (float)GameStorage.SaveGameData.PerkLimits.SHIELD;
 					shieldTimer += MathHelper.Lerp(10, 60, adjustedPerk);
 				}
 			}
@@ -498,7 +498,7 @@ namespace ShooterGame
 		private float GetScaledMoveSpeed()
 		{
 			GameStorage.SaveGameData.Perks perks = Program.game.GameSave.GameData.upgrades;
-			float adjustedPerk = (float)(perks.augmentSpeed) / 3f;
+			float adjustedPerk = (float)(perks.augmentSpeed) / GameStorage.SaveGameData.PerkLimits.SPEED;
 			return PM_MOVESPEED * MathHelper.Lerp(.5f, 1f, adjustedPerk);
 		}
 
@@ -628,7 +628,7 @@ namespace ShooterGame
 			get
 			{
 				GameStorage.SaveGameData.Perks perks = Program.game.GameSave.GameData.upgrades;
-				float adjustedPerk = ((float)perks.overdriveShield) / 4f;
+				float adjustedPerk = ((float)perks.overdriveShield) / GameStorage.SaveGameData.PerkLimits.SHIELD;
 				return (int)Math.Floor(SHIELD_EXTEND * MathHelper.Lerp(1f, 0.5f, adjustedPerk));
 			}
 		}
@@ -638,7 +638,7 @@ namespace ShooterGame
 			get
 			{
 				GameStorage.SaveGameData.Perks perks = Program.game.GameSave.GameData.upgrades;
-				float adjustedPerk = ((float)perks.overdriveBomb) / 4f;
+				float adjustedPerk = ((float)perks.overdriveBomb) / GameStorage.SaveGameData.PerkLimits.BOMB;
 				return (int)Math.Floor(BOMB_EXTEND * MathHelper.Lerp(1f, 0.5f, adjustedPerk));
 			}
 		}
@@ -648,7 +648,7 @@ namespace ShooterGame
 			get
 			{
 				GameStorage.SaveGameData.Perks perks = Program.game.GameSave.GameData.upgrades;
-				float adjustedPerk = ((float)perks.overdriveBoost) / 4f;
+				float adjustedPerk = ((float)perks.overdriveBoost) / GameStorage.SaveGameData.PerkLimits.BOOST;
 				return (int)Math.Floor(SPEEDBOOST_EXTEND * MathHelper.Lerp(1f, 0.5f, adjustedPerk));
 			}
 		}
@@ -774,7 +774,7 @@ namespace ShooterGame
 		private void SetInvulnerability(float scale)
 		{
 			GameStorage.SaveGameData.Perks perks = Program.game.GameSave.GameData.upgrades;
-			float adjustedPerk = (float)(perks.augmentInvincibility) / 3f;
+			float adjustedPerk = (float)(perks.augmentInvincibility) / GameStorage.SaveGameData.PerkLimits.INVINCIBILITY;
 			invulnerableTime = MathHelper.Lerp(3f, 7f, adjustedPerk * scale);
 		}
 
@@ -843,7 +843,7 @@ namespace ShooterGame
 		public int CalculateXPWithBonus(int points)
 		{
 			GameStorage.SaveGameData.Perks upgrades = Program.game.GameSave.GameData.upgrades;
-			float adjustedPerk = ((float)upgrades.augmentScore) / 2f;
+			float adjustedPerk = ((float)upgrades.augmentScore) / GameStorage.SaveGameData.PerkLimits.SCORE;
 			points = (int)(Math.Ceiling(MathHelper.Lerp(1f, 2f, adjustedPerk) * points));
 			return points;
 		}
@@ -880,7 +880,7 @@ namespace ShooterGame
 			}
 
 			//give the player an extend
-			float adjustedPerk = ((float)upgrades.weaponEnergy) / 3f;
+			float adjustedPerk = ((float)upgrades.weaponEnergy) / GameStorage.SaveGameData.PerkLimits.ENERGY;
 			int tempPoints = (int)(Math.Ceiling(MathHelper.Lerp(1f, 2f, adjustedPerk) * points));
 			int prevExtend = Extend;
 			Extend = (int)MathHelper.Clamp((float)(Extend + tempPoints), 0f, (float)MAX_EXTEND);

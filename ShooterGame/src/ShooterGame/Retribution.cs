@@ -341,8 +341,8 @@ namespace ShooterGame
             // Add the screens.
             screenManager.AddScreen(new SplashScreen());
 
-            players = new List<Player>(1);
-            for (int i = 0; i < 1; i++)
+            players = new List<Player>(GameUtil.MAX_PLAYERS);
+            for (int i = 0; i < GameUtil.MAX_PLAYERS; i++)
             {
                 players.Add(new Player());
             }
@@ -434,7 +434,7 @@ namespace ShooterGame
             EnemySpawnsAllowed = true;
             timeUntilNextSpawnCheck = 0;
 
-            for (int i = 0; i < 1; i++)
+            for (int i = 0; i < GameUtil.MAX_PLAYERS; i++)
             {
                 players[i].PlayerNum = LocalPlayerIndex;
                 players[i].Spawn(mode);
@@ -957,7 +957,7 @@ namespace ShooterGame
         protected void DrawSkyBox()
         {
             // skip when the skybox is hidden for capture
-            if (skyboxModel == null || (Globals.CaptureMode & 2) != 0)
+            if (skyboxModel == null || (Globals.CaptureMode & CaptureFlags.NO_SKYBOX) != 0)
                 return;
 
             if (!screenManager.HasPopup()) skyboxModel.Update(Globals.FrameTime, Matrix.Identity);
@@ -978,7 +978,7 @@ namespace ShooterGame
             if (stageOrbit == null)
                 return;
             // skip when the world orbit is hidden for capture
-            if ((Globals.CaptureMode & 8) != 0)
+            if ((Globals.CaptureMode & CaptureFlags.NO_ORBIT) != 0)
                 return;
 
             if (!screenManager.HasPopup()) stageOrbit.Update(Globals.FrameTime, Matrix.Identity);
@@ -988,7 +988,7 @@ namespace ShooterGame
         private void DrawPlayers()
         {
             // skip when the players are hidden for capture
-            if ((Globals.CaptureMode & 1) != 0)
+            if ((Globals.CaptureMode & CaptureFlags.NO_PLAYER) != 0)
                 return;
 
             instancedModelBatch.Begin(
@@ -1003,7 +1003,7 @@ namespace ShooterGame
         private void DrawAIEntities()
         {
             // skip when the entities are hidden for capture
-            if ((Globals.CaptureMode & 4) != 0)
+            if ((Globals.CaptureMode & CaptureFlags.NO_ENEMIES) != 0)
                 return;
             
             instancedModelBatch.Begin(

@@ -78,7 +78,7 @@ namespace ShooterGame
             // Clamping to 0 keeps Map01 available even when the save holds a negative count.
             completion = Math.Max(completion, 0);
 
-            for (int j = 0; j < 4; j++)
+            for (int j = 0; j < GameStorage.SaveGameData.NUM_MAPS; j++)
             {
                 // mapsUnlocked 1, for example, enables Map01 and Map02 and locks Map03 and Map04,
                 // showing their Locked overlays.
@@ -141,7 +141,7 @@ namespace ShooterGame
         /// </summary>
         private void MapSelectMenuEntrySelected(object sender, EventArgs e)
         {
-            bool allMapsUnlocked = (Program.game.GameSave.GameData.mapsUnlocked >= 4);
+            bool allMapsUnlocked = (Program.game.GameSave.GameData.mapsUnlocked >= GameStorage.SaveGameData.NUM_MAPS);
 
             if (allMapsUnlocked && gameMode == LocalGameMode.CONQUEST)
                 this.ScreenManager.AddScreen(new DifficultySelectScreen(controller));

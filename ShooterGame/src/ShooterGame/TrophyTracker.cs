@@ -175,7 +175,7 @@ namespace ShooterGame
             }
 
             // four maps unlocked
-            if (data.mapsUnlocked >= 4 && !data.TrophyUnlocked(TrophyID.TROPHY_CAMPAIGN))
+            if (data.mapsUnlocked >= GameStorage.SaveGameData.NUM_MAPS && !data.TrophyUnlocked(TrophyID.TROPHY_CAMPAIGN))
             {
                 data.UnlockTrophy(TrophyID.TROPHY_CAMPAIGN);
                 t = trophyList[(int)TrophyID.TROPHY_CAMPAIGN];

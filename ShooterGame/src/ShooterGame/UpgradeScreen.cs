@@ -113,7 +113,7 @@ namespace ShooterGame
             desktop.GetWindowByName("Credits").Text = "x"+data.credits;
             // Below level 40 the XP label shows progress, for example 350 experience with 500
             // needed reads "350/500"; from level 40 upward it reads "limit reached".
-            if (Program.game.GameSave.PlayerLevel < 40)
+            if (Program.game.GameSave.PlayerLevel < GameStorage.SaveGameData.PerkLimits.TOTALPERKS)
             {    
                 int nextLevelXP = Program.game.GameSave.PlayerNextLevelXP;
                 desktop.GetWindowByName("XP").Text = data.experience + "/" + nextLevelXP;
@@ -125,21 +125,21 @@ namespace ShooterGame
             // Each counter is written as "level/maximum", and OnValidateEntry parses that exact
             // form back; the maximums are 3, 3 and 2 for weapons, 4 for every overdrive, and 3, 3,
             // 2, 3, 3, 2 for augments.
-            desktop.GetWindowByName("Spread").GetWindowByName("Counter").Text = up.weaponSpread + "/" + 3;
-            desktop.GetWindowByName("Energy").GetWindowByName("Counter").Text = up.weaponEnergy + "/" + 3;
-            desktop.GetWindowByName("RapidFire").GetWindowByName("Counter").Text = up.weaponRateOfFire + "/" + 2;
+            desktop.GetWindowByName("Spread").GetWindowByName("Counter").Text = up.weaponSpread + "/" + GameStorage.SaveGameData.PerkLimits.SPREAD;
+            desktop.GetWindowByName("Energy").GetWindowByName("Counter").Text = up.weaponEnergy + "/" + GameStorage.SaveGameData.PerkLimits.ENERGY;
+            desktop.GetWindowByName("RapidFire").GetWindowByName("Counter").Text = up.weaponRateOfFire + "/" + GameStorage.SaveGameData.PerkLimits.RATEOFFIRE;
 
-            desktop.GetWindowByName("Boost").GetWindowByName("Counter").Text = up.overdriveBoost + "/" + 4;
-            desktop.GetWindowByName("Bomb").GetWindowByName("Counter").Text = up.overdriveBomb + "/" + 4;
-            desktop.GetWindowByName("Shield").GetWindowByName("Counter").Text = up.overdriveShield + "/" + 4;
-            desktop.GetWindowByName("Overclock").GetWindowByName("Counter").Text = up.overdriveOverclock + "/" + 4;
+            desktop.GetWindowByName("Boost").GetWindowByName("Counter").Text = up.overdriveBoost + "/" + GameStorage.SaveGameData.PerkLimits.BOOST;
+            desktop.GetWindowByName("Bomb").GetWindowByName("Counter").Text = up.overdriveBomb + "/" + GameStorage.SaveGameData.PerkLimits.BOMB;
+            desktop.GetWindowByName("Shield").GetWindowByName("Counter").Text = up.overdriveShield + "/" + GameStorage.SaveGameData.PerkLimits.SHIELD;
+            desktop.GetWindowByName("Overclock").GetWindowByName("Counter").Text = up.overdriveOverclock + "/" + GameStorage.SaveGameData.PerkLimits.OVERCLOCK;
 
-            desktop.GetWindowByName("Speed").GetWindowByName("Counter").Text = up.augmentSpeed + "/" + 3;
-            desktop.GetWindowByName("Regen").GetWindowByName("Counter").Text = up.augmentRegen + "/" + 3;
-            desktop.GetWindowByName("Score").GetWindowByName("Counter").Text = up.augmentScore + "/" + 2;
-            desktop.GetWindowByName("Invincibility").GetWindowByName("Counter").Text = up.augmentInvincibility + "/" + 3;
-            desktop.GetWindowByName("Vortex").GetWindowByName("Counter").Text = up.augmentVortex + "/" + 3;
-            desktop.GetWindowByName("Vengeance").GetWindowByName("Counter").Text = up.augmentVengeance + "/" + 2;
+            desktop.GetWindowByName("Speed").GetWindowByName("Counter").Text = up.augmentSpeed + "/" + GameStorage.SaveGameData.PerkLimits.SPEED;
+            desktop.GetWindowByName("Regen").GetWindowByName("Counter").Text = up.augmentRegen + "/" + GameStorage.SaveGameData.PerkLimits.REGEN;
+            desktop.GetWindowByName("Score").GetWindowByName("Counter").Text = up.augmentScore + "/" + GameStorage.SaveGameData.PerkLimits.SCORE;
+            desktop.GetWindowByName("Invincibility").GetWindowByName("Counter").Text = up.augmentInvincibility + "/" + GameStorage.SaveGameData.PerkLimits.INVINCIBILITY;
+            desktop.GetWindowByName("Vortex").GetWindowByName("Counter").Text = up.augmentVortex + "/" + GameStorage.SaveGameData.PerkLimits.VORTEX;
+            desktop.GetWindowByName("Vengeance").GetWindowByName("Counter").Text = up.augmentVengeance + "/" + GameStorage.SaveGameData.PerkLimits.VENGEANCE;
             
         }
 

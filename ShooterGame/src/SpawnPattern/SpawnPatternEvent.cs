@@ -325,7 +325,7 @@ namespace SpawnPattern
 				float spread = (float)half * ent.Bounds.Radius;
 				// Arc width grows with the number of enemies and their bounding radius, capped at
 				// a quarter turn.
-				spread = Math.Min(spread / 2500f, 1.57079637f);
+				spread = Math.Min(spread / 2500f, MathHelper.PiOver2);
 				this.current = 0;
 				// With half at 1 or less, only the centre enemy is placed; the half > 1 test also
 				// prevents a division by zero in half - 1.
@@ -387,10 +387,10 @@ namespace SpawnPattern
 					Entity entity = SpawnPatternEvent.AllocEntity(this.spawn);
 					// Spreads placements evenly over a full turn. For example, count 4 gives
 					// angles 0, π/2, π and 3π/2.
-					float angle = (float)this.current / (float)this.count * 6.28318548f;
+					float angle = (float)this.current / (float)this.count * MathHelper.TwoPi;
 					Quaternion rhs = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, angle);
 					float radius = (float)this.count * entity.NonScaledBoundings.Radius;
-					radius = Math.Min(radius / 2500f, 1.57079637f);
+					radius = Math.Min(radius / 2500f, MathHelper.PiOver2);
 					// Rotates the vector (radius, 0, 0) about Z and uses its X and Y as yaw and
 					// pitch. The count-4 example gives (r,0), (0,r), (-r,0) and (0,-r), a ring
 					// around the origin.
@@ -404,13 +404,13 @@ namespace SpawnPattern
 			case SpawnPattern.Spiral:
 				if (this.current < this.count)
 				{
-					float angle = (float)this.current / (float)this.count * 6.28318548f;
+					float angle = (float)this.current / (float)this.count * MathHelper.TwoPi;
 					Quaternion rhs = Quaternion.CreateFromAxisAngle(Vector3.UnitY, angle);
 					Entity entity = SpawnPatternEvent.AllocEntity(this.spawn);
 					// Same size rule as Circle, but count is divided by 8, giving a tighter
 					// radius.
 					float radius = (float)this.count / 8f * entity.NonScaledBoundings.Radius;
-					radius = Math.Min(radius / 2500f, 1.57079637f);
+					radius = Math.Min(radius / 2500f, MathHelper.PiOver2);
 					// The offset turns eight times faster than the Y rotation, so successive
 					// enemies wind around a sweeping centre line.
 					Quaternion twist = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, angle * 8f);
@@ -426,7 +426,7 @@ namespace SpawnPattern
 				if (this.current < this.count)
 				{
 					Entity entity = SpawnPatternEvent.AllocEntity(this.spawn);
-					float angle = (float)this.current / (float)this.count * 6.28318548f;
+					float angle = (float)this.current / (float)this.count * MathHelper.TwoPi;
 					// Sweeps yaw alone through a full turn.
 					Quaternion rhs = Quaternion.CreateFromYawPitchRoll(angle, 0f, 0f);
 					entity.Spawn(this.spawn_origin * rhs);
@@ -440,9 +440,9 @@ namespace SpawnPattern
 				if (this.current < this.count)
 				{
 					Entity entity = SpawnPatternEvent.AllocEntity(this.spawn);
-					float angle = (float)this.current / (float)this.count * 6.28318548f;
+					float angle = (float)this.current / (float)this.count * MathHelper.TwoPi;
 					// A fixed quarter-turn yaw, then a full sweep of pitch.
-					Quaternion rhs = Quaternion.CreateFromYawPitchRoll(1.57079637f, angle, 0f);
+					Quaternion rhs = Quaternion.CreateFromYawPitchRoll(MathHelper.PiOver2, angle, 0f);
 					entity.Spawn(this.spawn_origin * rhs);
 					this.RegisterEntity(entity);
 					this.current++;
@@ -454,7 +454,7 @@ namespace SpawnPattern
 				if (this.current < this.count)
 				{
 					Entity entity = SpawnPatternEvent.AllocEntity(this.spawn);
-					float angle = (float)this.current / (float)this.count * 6.28318548f;
+					float angle = (float)this.current / (float)this.count * MathHelper.TwoPi;
 					// Sweeps pitch alone, with no yaw.
 					Quaternion rhs = Quaternion.CreateFromYawPitchRoll(0f, angle, 0f);
 					entity.Spawn(this.spawn_origin * rhs);
