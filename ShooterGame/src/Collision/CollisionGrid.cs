@@ -130,8 +130,8 @@ namespace Collision
             // Calculate indices
             startIndex = (bounds.Min - worldBounds.Min) / (worldBounds.Max - worldBounds.Min);
             endIndex = (bounds.Max - worldBounds.Min) / (worldBounds.Max - worldBounds.Min);
-            startIndex = startIndex * (float)numberOfGrids;
-            endIndex = endIndex * (float)numberOfGrids;
+            startIndex = startIndex * numberOfGrids;
+            endIndex = endIndex * numberOfGrids;
 
             startIndex = Vector3.Clamp(startIndex, Vector3.Zero, new Vector3(numberOfGrids - 1, numberOfGrids - 1, numberOfGrids - 1));
             endIndex = Vector3.Clamp(endIndex, Vector3.Zero, new Vector3(numberOfGrids - 1, numberOfGrids - 1, numberOfGrids - 1));

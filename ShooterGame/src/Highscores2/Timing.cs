@@ -14,7 +14,7 @@ namespace Highscores2
         {
             baseTicks = DateTime.Now.Ticks;
             timer = Stopwatch.StartNew();
-            tickScale = ((double)1e7) / Stopwatch.Frequency;
+            tickScale = 1e7 / Stopwatch.Frequency;
         }
 
         public static long NowTicks

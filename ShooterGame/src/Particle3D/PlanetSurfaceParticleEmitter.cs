@@ -73,7 +73,7 @@ namespace Particle3D
             {
                 angle = ((float) i / (float) iterations) * MathHelper.TwoPi;
 
-                if ((int) Direction == (int) Orientation.UP)
+                if (Direction == Orientation.UP)
                 {
                     offset.X = (float)Math.Cos(angle + timeAngle) * radius;
                     offset.Z = (float)Math.Sin(angle + timeAngle) * radius;

@@ -252,7 +252,7 @@ namespace ShooterGame
                 return;
             }
 
-            float lerpSpeed = Math.Min((float)Math.PI, ((float)Math.PI / 4.0f) + (float)GameSpawn.CurrentWave / 10.0f);
+            float lerpSpeed = Math.Min((float)Math.PI, ((float)Math.PI / 4.0f) + GameSpawn.CurrentWave / 10.0f);
             float lerpAngle = frametime * lerpSpeed * BeamDirection;
 
             Orientation = Orientation * Quaternion.CreateFromAxisAngle(Vector3.UnitZ, lerpAngle);

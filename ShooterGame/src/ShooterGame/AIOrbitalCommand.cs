@@ -272,7 +272,7 @@ namespace ShooterGame
                 Others are from melee/ship to ship collision.
             */
             Entity hit = Intersects(attacker.AbsBounds.Center, attacker.AbsBounds.Radius);
-            if (type <= BulletManager.WeaponType.CONTACT && hit == (Entity)this)
+            if (type <= BulletManager.WeaponType.CONTACT && hit == this)
             {
                 AddImpactEffect((attacker != null ? attacker.AbsBounds.Center : LinearOrigin), Transform);
 
@@ -802,7 +802,7 @@ namespace ShooterGame
             for (int i = Program.game.SpawnedEntities.Count - 1; i >= 0; i--)
             {
                 Entity entity = Program.game.SpawnedEntities[i];
-                if (entity != (Entity)this && !entity.IsBoss && entity.IsInteractable && !(entity is SuperBomb) && !(entity is AIPickup) && InLineOfFire(entity, faceplane, hitplane, ref expanded))
+                if (entity != this && !entity.IsBoss && entity.IsInteractable && !(entity is SuperBomb) && !(entity is AIPickup) && InLineOfFire(entity, faceplane, hitplane, ref expanded))
                 {
                     entity.ApplyDamage(this, 100, BulletManager.WeaponType.CONTACT);
                 }

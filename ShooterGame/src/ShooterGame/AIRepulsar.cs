@@ -237,7 +237,7 @@ namespace ShooterGame
                             if(MoveSpeed >= 0.5f)
                             {
                                 AvoidanceRadius = 0;
-                                var target  = BoundingSphereIntersects(AbsBounds.Center, AbsBounds.Radius, (Entity)this);
+                                var target  = BoundingSphereIntersects(AbsBounds.Center, AbsBounds.Radius, this);
                                 if (target != null && !target.IsBoss)
                                     target.ApplyDamage(this, 100, BulletManager.WeaponType.CONTACT);
                             }

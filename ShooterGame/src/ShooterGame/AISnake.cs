@@ -142,7 +142,7 @@ namespace ShooterGame
 			if ((diffLengthSq > 0.0f) && (diffLengthSq > radiusDist))
 			{
 				diffLengthSq = (float)Math.Sqrt(diffLengthSq);
-				radiusDist = (float)Math.Sqrt((double)radiusDist);
+				radiusDist = (float)Math.Sqrt(radiusDist);
 				Vector3 dir = diff / diffLengthSq;
 				node.transform = Matrix.CreateWorld(node.transform.Translation + dir * ((diffLengthSq - radiusDist) * 0.5f), -dir, Vector3.Normalize(node.transform.Translation));
 				node.absbounds.Center = Vector3.Transform(body.Bounds.Center, node.transform);

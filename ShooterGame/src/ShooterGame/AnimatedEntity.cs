@@ -76,7 +76,7 @@ namespace ShooterGame
 
             if (model != null)
             {
-                float alpha = 1.0f - ((float)this.OrbitalHeight / (float)Entity.ENTITY_SPAWNHEIGHT);
+                float alpha = 1.0f - (this.OrbitalHeight / Entity.ENTITY_SPAWNHEIGHT);
                 alpha *= AlphaFactor;
                 if (alpha > 0)
                 {

@@ -220,7 +220,7 @@ namespace ShooterGame
 					byte a = (byte)(255 / r);
 					for (int t = 0; t < r; ++t) {
 						spriteBatch.Draw(layer.Texture,
-						                 position + blurOffset * (float)t,
+						                 position + blurOffset * t,
 						                 layer.Region,
 						                 new Color(255,255,255, (int)a),
 						                 rotation,
@@ -229,7 +229,7 @@ namespace ShooterGame
 						                 e, 
 						                 1.0f - position.Y/Globals.ScreenResolution.VirtualHeight);
 						spriteBatch.Draw(layer.Texture,
-						                 position + blurOffset * (float) -t,
+						                 position + blurOffset * -t,
 						                 layer.Region,
 						                 new Color(255,255,255, (int)a),
 						                 rotation,
@@ -258,9 +258,9 @@ namespace ShooterGame
 					{
 						float p = (float) j / (float) t;
 						byte c = (byte) (16.0f * p + 255.0f * (1.0f - p));
-						float f = (float)j * drawEffect.Param.X;
+						float f = j * drawEffect.Param.X;
 						offset.X = 0.0f;
-						offset.Y = (float)f * 0.5f;
+						offset.Y = f * 0.5f;
 						spriteBatch.Draw(layer.Texture,
 						                 position + offset,
 						                 layer.Region,

@@ -62,7 +62,7 @@ namespace ShooterGame
             Initialize(owner, origin, distance);
 
             float normalized = Math.Min(distance / 2500.0f, 1.0f);
-            float scale = (float)Math.Sqrt((double)normalized) * 2.0f;
+            float scale = (float)Math.Sqrt(normalized) * 2.0f;
 
             ParticleManager.AddHalfSphereEffect(
                 ParticleManager.GetParticleSystem("Particles/BombSparks"),

@@ -119,7 +119,7 @@ namespace ShooterGame
 
             public override void Draw(InstancedModelBatch instancedModelBatch)
             {
-                float scaleMatrix = (System.Math.Max(Health / (float)1000, 1) * 0.5f + 0.5f);
+                float scaleMatrix = (System.Math.Max(Health / 1000f, 1) * 0.5f + 0.5f);
                 float blendAmount = System.Math.Min(1.0f, lastHitTime / ENTITY_HITFADETIME);
                 instancedModelBatch.Draw(model, Transform, scaleMatrix, new Vector3(blendAmount));
             }
@@ -179,7 +179,7 @@ namespace ShooterGame
 
             for (int i = 0; i < (int)WeaponType.MAX_WEAPON_TYPES; i++)
             {
-                InstancedModel tModel = ThreadSafeContentManager.LoadContent<InstancedModel>(weaponModelNames[(int)i]);
+                InstancedModel tModel = ThreadSafeContentManager.LoadContent<InstancedModel>(weaponModelNames[i]);
                 tModel.Initialize(Globals.GraphicDevice);
                 tModel.SetRenderState("EnableCulling", false);
             }

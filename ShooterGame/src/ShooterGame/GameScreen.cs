@@ -59,7 +59,7 @@ namespace ShooterGame
         public bool AlwaysOnTop
         {
             get { return Priority == 255; }
-            set { Priority = (value) ? 255 : (byte)0; }
+            set { Priority = (value) ? 255 : 0; }
         }
 
         public int Priority { get; set; }

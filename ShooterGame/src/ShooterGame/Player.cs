@@ -164,14 +164,14 @@ namespace ShooterGame
 				return;
 			}
 
-			Vector2 dir = Vector2.UnitY * ((float)usercmd.forwardaim) - Vector2.UnitX * ((float)usercmd.rightaim);
+			Vector2 dir = Vector2.UnitY * usercmd.forwardaim - Vector2.UnitX * usercmd.rightaim;
 
 			dir = Vector2.Normalize(dir);
 
 			float outSpeed;
-			outSpeed = CalcCmdScale((int)usercmd.forwardmove, (int)usercmd.rightmove) * GetScaledMoveSpeed();
+			outSpeed = CalcCmdScale(usercmd.forwardmove, usercmd.rightmove) * GetScaledMoveSpeed();
 
-			Vector2 velocity = (Vector2.UnitY * ((float)usercmd.forwardmove) - Vector2.UnitX * ((float)usercmd.rightmove)) * outSpeed;
+			Vector2 velocity = (Vector2.UnitY * usercmd.forwardmove - Vector2.UnitX * usercmd.rightmove) * outSpeed;
 
 			outSpeed = Math.Max(0f, Vector2.Dot(dir, velocity));
 
@@ -179,7 +179,7 @@ namespace ShooterGame
 			outSpeed = velocity.Length();
 			Quaternion bulletOrigin = GameUtil.GetLocalOrientation(velocity.X, velocity.Y);
 
-			float cappedBarrelScale = (float)Math.Sqrt((float)(usercmd.forwardaim * usercmd.forwardaim + usercmd.rightaim * usercmd.rightaim)) / (float)127;
+			float cappedBarrelScale = (float)Math.Sqrt(usercmd.forwardaim * usercmd.forwardaim + usercmd.rightaim * usercmd.rightaim) / 127;
 			cappedBarrelScale = 1f - cappedBarrelScale;
 			int overclockCost = OverClockExtendCost;
 			float fireRate = perks.weaponRateOfFire / (float)GameStorage.SaveGameData.PerkLimits.RATEOFFIRE;
@@ -415,7 +415,7 @@ namespace ShooterGame
 						case 2:
 							Bomb bomb = SpawnPattern.SpawnPatternEvent.AllocEntity(typeof(Bomb)) as Bomb;
 							Program.game.SpawnedEntities.Add(bomb);
-							float radius = 2500f / (float)(4 - perkCount);
+							float radius = 2500f / (4 - perkCount);
 							bomb.InitializeBomb(this, Origin, radius);
 							break;
 					}
@@ -504,11 +504,11 @@ namespace ShooterGame
 
 		private float CalcCmdScale(InputManager.usercmd_t cmd)
 		{
-			return GetScaledMoveSpeed() * CalcCmdScale((int)cmd.forwardmove, (int)cmd.rightmove);
+			return GetScaledMoveSpeed() * CalcCmdScale(cmd.forwardmove, cmd.rightmove);
 		}
 		private float CalcCmdScale(int forwardmove, int rightmove)
 		{
-			return 1f / (float)127;
+			return 1f / 127;
 		}
 		private void MovePlayer(float frametime)
 		{
@@ -526,7 +526,7 @@ namespace ShooterGame
 				}
 				else
 				{
-					velocity = (Vector2.UnitY * ((float)usercmd.forwardmove) - Vector2.UnitX * ((float)usercmd.rightmove)) * scale;
+					velocity = (Vector2.UnitY * usercmd.forwardmove - Vector2.UnitX * usercmd.rightmove) * scale;
 				}
 			}
 			else
@@ -785,7 +785,7 @@ namespace ShooterGame
 
 		public void Respawn(Quaternion location)
 		{
-			highestTableScore = (int)Program.game.Highscores.HighestLocalScore.Score;
+			highestTableScore = Program.game.Highscores.HighestLocalScore.Score;
 			comboChainTotal = 0;
 			comboChainCount = 0;
 			comboChainTime = 0;
@@ -808,7 +808,7 @@ namespace ShooterGame
 
 		private void FlushComboChain()
 		{
-			int combo = (int)(comboChainTotal * ((float)comboChainCount / 10f));
+			int combo = (int)(comboChainTotal * (comboChainCount / 10f));
 
 			if (combo > 0)
 			{
@@ -883,7 +883,7 @@ namespace ShooterGame
 			float adjustedPerk = ((float)upgrades.weaponEnergy) / GameStorage.SaveGameData.PerkLimits.ENERGY;
 			int tempPoints = (int)(Math.Ceiling(MathHelper.Lerp(1f, 2f, adjustedPerk) * points));
 			int prevExtend = Extend;
-			Extend = (int)MathHelper.Clamp((float)(Extend + tempPoints), 0f, (float)MAX_EXTEND);
+			Extend = (int)MathHelper.Clamp(Extend + tempPoints, 0f, MAX_EXTEND);
 
 			if (prevExtend < MAX_EXTEND && Extend >= MAX_EXTEND && energyMaxTimer <= 0)
 			{

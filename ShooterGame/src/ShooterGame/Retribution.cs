@@ -879,7 +879,7 @@ namespace ShooterGame
                 DrawSkyBox();
 
                 // and extract the LDR color from it.
-                base.GraphicsDevice.SetRenderTarget(null as RenderTarget2D);
+                base.GraphicsDevice.SetRenderTarget(null);
                 EnvironmentMap.GetData(face, textureData);
 
                 for (int j = 0; j < totalPixels; j++)
@@ -898,7 +898,7 @@ namespace ShooterGame
             }
 
             EnvironmentColor = new Color(environmentData);
-            base.GraphicsDevice.SetRenderTarget(null as RenderTarget2D);
+            base.GraphicsDevice.SetRenderTarget(null);
         }
 
         protected void BeginFrame(RenderTarget2D renderTarget)

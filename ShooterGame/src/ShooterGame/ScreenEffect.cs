@@ -77,7 +77,7 @@ namespace ShooterGame
 
                 Vector2 originScale, screenScale, spriteOrigin;
                 float layerStep, displace;
-                int layers = (int)Math.Ceiling((color.A / (float)255.0f) * BlurLayers);
+                int layers = (int)Math.Ceiling((color.A / 255.0f) * BlurLayers);
 
                 spriteOrigin = new Vector2(Sprite.Width / 2.0f, Sprite.Height/ 2.0f);
                 screenScale = new Vector2((float)Region.Width / (float)Sprite.Width, (float)Region.Height / (float)Sprite.Height);

@@ -178,9 +178,9 @@ namespace SpawnPattern
 								// Scales with the wave number. For example, wave 5 with maxScale 2
 								// gives 0.5, then Lerp(0.2, 2, 0.5) = 1.1. A type weight of 10
 								// then gives maxCount 11, and Next(1, 11) yields 1 to 10 enemies.
-								float waveScale = Math.Min(1f, (float)GameSpawn.CurrentWave / 10f);
+								float waveScale = Math.Min(1f, GameSpawn.CurrentWave / 10f);
 								waveScale = MathHelper.Lerp(0.1f * maxScale, maxScale, waveScale);
-								int maxCount = (int)Math.Max(1f, (float)GameSpawn.AllEnemyTypes[result.spawn] * waveScale);
+								int maxCount = (int)Math.Max(1f, GameSpawn.AllEnemyTypes[result.spawn] * waveScale);
 								// Random.Next excludes its upper bound and returns 1 when maxCount
 								// is 1, so at least one enemy is always requested.
 								result.count = GameUtil.RANDOM.Next(1, maxCount);
@@ -322,7 +322,7 @@ namespace SpawnPattern
 				Entity ent = SpawnPatternEvent.AllocEntity(this.spawn);
 				ent.Spawn(this.spawn_origin);
 				this.RegisterEntity(ent);
-				float spread = (float)half * ent.Bounds.Radius;
+				float spread = half * ent.Bounds.Radius;
 				// Arc width grows with the number of enemies and their bounding radius, capped at
 				// a quarter turn.
 				spread = Math.Min(spread / 2500f, MathHelper.PiOver2);
@@ -389,7 +389,7 @@ namespace SpawnPattern
 					// angles 0, π/2, π and 3π/2.
 					float angle = (float)this.current / (float)this.count * MathHelper.TwoPi;
 					Quaternion rhs = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, angle);
-					float radius = (float)this.count * entity.NonScaledBoundings.Radius;
+					float radius = this.count * entity.NonScaledBoundings.Radius;
 					radius = Math.Min(radius / 2500f, MathHelper.PiOver2);
 					// Rotates the vector (radius, 0, 0) about Z and uses its X and Y as yaw and
 					// pitch. The count-4 example gives (r,0), (0,r), (-r,0) and (0,-r), a ring
@@ -409,7 +409,7 @@ namespace SpawnPattern
 					Entity entity = SpawnPatternEvent.AllocEntity(this.spawn);
 					// Same size rule as Circle, but count is divided by 8, giving a tighter
 					// radius.
-					float radius = (float)this.count / 8f * entity.NonScaledBoundings.Radius;
+					float radius = this.count / 8f * entity.NonScaledBoundings.Radius;
 					radius = Math.Min(radius / 2500f, MathHelper.PiOver2);
 					// The offset turns eight times faster than the Y rotation, so successive
 					// enemies wind around a sweeping centre line.
