@@ -195,8 +195,7 @@ namespace FileIO
                 IAsyncResult result = Instance.Device.BeginOpenContainer(CONTAINER_NAME, null, null);
                 result.AsyncWaitHandle.WaitOne();
                 result.AsyncWaitHandle.Close();
-                StorageContainer container = Instance.Device.EndOpenContainer(result);
-                return container;
+                return Instance.Device.EndOpenContainer(result);
             }
             catch (Exception e)
             {

@@ -18,10 +18,9 @@ namespace ShooterGame
         /// <returns>A List of items contained in the Enum type</returns>
         public static List<T> GetValues<T>()
         {
-            var enumList = new List<T>(
+            return new List<T>(
            typeof(T).GetFields(BindingFlags.Static | BindingFlags.Public)
                     .Select(x => (T)x.GetValue(null)));
-            return enumList;
         }
     }
 }

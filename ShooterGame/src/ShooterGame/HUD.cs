@@ -124,11 +124,10 @@ namespace ShooterGame
         void SetIconCount(int iconid, string name, int nItems)
         {
             // do not change window cache if it is already the same
-            int windowid = iconid;
-            if (counters[windowid] == nItems)
+            if (counters[iconid] == nItems)
                 return;
 
-            counters[windowid] = nItems;
+            counters[iconid] = nItems;
 
             WindowDef win = desktop.GetWindowByName(name);
             if (nItems <= 0)
@@ -145,11 +144,10 @@ namespace ShooterGame
         void SetIconCount(int iconid, string name, int nItems, int nMaxItems)
         {
             // do not change window cache if it is already the same
-            int windowid = iconid;
-            if (counters[windowid] == nItems)
+            if (counters[iconid] == nItems)
                 return;
 
-            counters[windowid] = nItems;
+            counters[iconid] = nItems;
 
             WindowDef win = desktop.GetWindowByName(name);
 

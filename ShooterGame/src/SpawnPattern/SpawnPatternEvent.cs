@@ -236,10 +236,8 @@ namespace SpawnPattern
 			Entity entity = null;
 			try
 			{
-				object syncRoot;
-				Monitor.Enter(syncRoot = SpawnPatternEvent.freeList);
 				List<Entity> list;
-				try
+				lock (SpawnPatternEvent.freeList)
 				{
 					// Last in, first out: the most recently freed entity is reused first.
 					if (!ignoreFreeList && SpawnPatternEvent.freeList.ContainsKey(type) && SpawnPatternEvent.freeList[type].Count > 0)
@@ -253,10 +251,6 @@ namespace SpawnPattern
 						entity = (Activator.CreateInstance(type) as Entity);
 						entity.LoadContent();
 					}
-				}
-				finally
-				{
-					Monitor.Exit(syncRoot);
 				}
 				entity.PrepareToDrop();
 			}
@@ -276,9 +270,7 @@ namespace SpawnPattern
 			if (ent != null)
 			{
 				Type type = ent.GetType();
-				object syncRoot;
-				Monitor.Enter(syncRoot = SpawnPatternEvent.freeList);
-				try
+				lock (SpawnPatternEvent.freeList)
 				{
 					if (!SpawnPatternEvent.freeList.ContainsKey(type))
 					{
@@ -286,10 +278,6 @@ namespace SpawnPattern
 					}
 					Program.game.SpawnedEntities.Remove(ent);
 					SpawnPatternEvent.freeList[type].Add(ent);
-				}
-				finally
-				{
-					Monitor.Exit(syncRoot);
 				}
 			}
 		}
