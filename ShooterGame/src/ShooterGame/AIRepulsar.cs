@@ -248,12 +248,12 @@ namespace ShooterGame
             }
 
             // update emitters
-            var republishMatrix     = this.Transform;
+            var transform           = this.Transform;
             foreach(var node in this.trailEmitter)
             {
                 var sphere  = node.reference.GetBoundingSphere();
-                var position    = Vector3.Transform(sphere.Center, republishMatrix);
-                node.emitter.Update(frametime, position, republishMatrix);            
+                var position    = Vector3.Transform(sphere.Center, transform);
+                node.emitter.Update(frametime, position, transform);            
             }
 
             base.Think(frametime);

@@ -172,8 +172,8 @@ namespace ShooterGame
 
         public static void Pause(bool transitionIn)
         {
-            string disputeMessage = "Press the 'A' button to resume gameplay...";
-            MessageBoxScreen messageBox = new MessageBoxScreen(disputeMessage, Program.game.LocalPlayerIndex, transitionIn);
+            string message = "Press the 'A' button to resume gameplay...";
+            MessageBoxScreen messageBox = new MessageBoxScreen(message, Program.game.LocalPlayerIndex, transitionIn);
             messageBox.IsPauseScreen = true;
             messageBox.ScaleMessage(1.25f);
 
