@@ -209,9 +209,7 @@ namespace ShooterGame
         /// <returns>Full transformation matrix</returns>
         public static Matrix MakeEntityTransform(Quaternion localOrient, Quaternion origin, float addHeight)
         {
-            Matrix m = Matrix.CreateFromQuaternion(origin * localOrient * ROTATE_X_N90) * Matrix.CreateTranslation(Vector3.Transform(-Vector3.UnitZ * (PLANET_RADIUS + addHeight), origin));
-
-            return m;
+            return Matrix.CreateFromQuaternion(origin * localOrient * ROTATE_X_N90) * Matrix.CreateTranslation(Vector3.Transform(-Vector3.UnitZ * (PLANET_RADIUS + addHeight), origin));
         }
 
         /// <summary>
@@ -451,9 +449,7 @@ namespace ShooterGame
             if (sin == 0 && cos == 0)
                 return 0;	// error
 
-            float angle = (float)Math.Atan2(sin, cos);
-
-            return angle;
+            return (float)Math.Atan2(sin, cos);
         }
 
         public static Quaternion CreateAngularVelocity(float dx, float dy, float velocity)
