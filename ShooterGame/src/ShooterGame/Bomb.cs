@@ -44,7 +44,7 @@ namespace ShooterGame
 
         public override void PrepareToDrop()
         {
-            PrepareToDrop(0.0f /* yawTilt */, 0.0f /* pitchTilt */, 1.0f /* scale */);
+            PrepareToDrop(0.0f /* spawnheight */, 0.0f /* wait */, 1.0f /* dropspeed */);
         }
 
         private void Initialize(Entity owner, Quaternion origin, float distance)
